@@ -1,0 +1,35 @@
+/*
+ * Starts a game that belongs to another launcher when its card is played, handing the card's
+ * identity to the launcher service.
+ */
+using Avalonia.Media;
+using TaltaTia.Games;
+using TaltaTia.Launching;
+using CommunityToolkit.Mvvm.Input;
+
+namespace TaltaTia.Desktop.ViewModels;
+
+/// <summary>
+/// A card for a launcher TaltaTia doesn't manage — Steam, Epic, GOG or Xbox.
+/// These are installed games we only know how to start: there's no version to
+/// compare, nothing to download, nothing to remove, which is why this is a
+/// different type from <see cref="LibraryGameViewModel"/> rather than a mode on
+/// it. The art and the dot breathing while the game runs are the same on both
+/// cards, so that part arrives as a brush and a flag the arcade cell binds to.
+/// </summary>
+public sealed partial class ExternalGameViewModel
+{
+    [RelayCommand]
+    private async void Play()
+    {
+        // Any exception from the launch is caught and dropped, so a failed start leaves the card
+        // unchanged and never reaches the caller.
+        try
+        {
+            await _launcher.LaunchAsync(_identity);
+        }
+        catch (Exception)
+        {
+        }
+    }
+}

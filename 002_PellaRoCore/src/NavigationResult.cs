@@ -1,0 +1,3 @@
+namespace PellaRo.Core;
+
+public sealed record NavigationResult(string? Url, bool IsSuccess, string? Error);

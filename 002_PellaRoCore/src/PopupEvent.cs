@@ -1,0 +1,3 @@
+namespace PellaRo.Core;
+
+public sealed record PopupEvent(Guid OpenerTabId, Guid NewTabId);

@@ -1,0 +1,5 @@
+namespace TaltaTia.Contracts;
+
+public sealed record ChangeEmailRequest(
+    string NewEmail,
+    string Password);

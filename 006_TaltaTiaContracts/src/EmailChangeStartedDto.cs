@@ -1,0 +1,3 @@
+namespace TaltaTia.Contracts;
+
+public sealed record EmailChangeStartedDto(string SentTo);
