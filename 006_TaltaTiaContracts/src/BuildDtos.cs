@@ -11,21 +11,6 @@ using System.Text.RegularExpressions;
 namespace TaltaTia.Contracts;
 
 /// <summary>
-/// One file in a build manifest: its relative path, size and SHA-256.
-/// </summary>
-public sealed record BuildFileDto(string Path, long Size, string Sha256);
-
-/// <summary>
-/// Sent by the developer's uploader before uploading: the full manifest plus chunk-level hashes.
-/// <c>Chunks</c> maps a file's path to its chunk SHA-256s in order.
-/// </summary>
-public sealed record CreateBuildRequest(
-    string Version,
-    string Executable,
-    IReadOnlyList<BuildFileDto> Files,
-    Dictionary<string, List<string>> Chunks);
-
-/// <summary>
 /// One missing content chunk the uploader has to send.
 /// </summary>
 public sealed record ChunkRequest(string Path, long Offset, string Sha256);

@@ -6,7 +6,7 @@ namespace TaltaTia.Contracts;
 /// <summary>How a held game was obtained.</summary>
 public enum EntitlementSource
 {
-    Purchase,
+    Purchased,
     Grant,
     Free,
 }

@@ -73,3 +73,21 @@ public sealed record SocialMeDto(
 
 /// <summary>The at-rest social privacy preference.</summary>
 public sealed record UpdateSocialSettingsRequest(bool AppearOffline);
+
+public static class SocialRules
+{
+    /// <summary>Letters and digits that can't be mistaken for one another (no 0/O, 1/I).</summary>
+    public const string FriendCodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+
+    /// <summary>
+    /// "abcde 23456", "ABCDE23456" and "ABCDE-23456" all give "ABCDE-23456"; anything that is not
+    /// ten characters of the alphabet gives null.
+    /// </summary>
+    public static string? NormalizeFriendCode(string? code)
+    {
+        if (code is null) return null;
+        var chars = string.Concat(code.Where(c => !char.IsWhiteSpace(c) && c != '-')).ToUpperInvariant();
+        if (chars.Length != 10 || chars.Any(c => !FriendCodeAlphabet.Contains(c))) return null;
+        return $"{chars[..5]}-{chars[5..]}";
+    }
+}

@@ -605,7 +605,7 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
     {
         var game = await _services.Api.CreateGameAsync(new CreateGameRequest(
             NewSlug.Trim(), NewTitle.Trim(), NewPitch.Trim(), NewDescription.Trim(),
-            SortOrder: null, NewIsFree));
+            CoverImageUrl: "", NewIsFree));
         // A chained assignment that clears all four text fields after a successful create. The
         // free flag keeps its last value.
         NewSlug = NewTitle = NewPitch = NewDescription = "";
