@@ -23,6 +23,6 @@ public sealed partial class DownloadItemViewModel(string path, string fileName) 
         // Keeps only the first 16 hash characters, and a null hash clears the shown value.
         Sha256 = e.Sha256 is null ? null : $"SHA-256 {e.Sha256[..16]}…";
         // Any decision other than Allow sets the risky flag.
-        IsRisky = e.Decision != PellaRo.Core.DownloadDecision.Allow;
+        IsRisky = e.Decision != PellaRo.Core.Downloads.DownloadDecision.Allow;
     }
 }

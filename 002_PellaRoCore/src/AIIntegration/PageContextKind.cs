@@ -1,0 +1,7 @@
+namespace PellaRo.Core.AIIntegration;
+
+public enum PageContextKind
+{
+    PageText,
+    Selection,
+}
