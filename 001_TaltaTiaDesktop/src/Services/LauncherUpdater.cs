@@ -86,9 +86,9 @@ public sealed class LauncherUpdater(ILauncherReleaseSource source, IReadOnlyList
         if (InstallRoot is null || !LauncherReleases.TryParseVersion(CurrentVersion, out var current))
             return null;
         var next = LauncherLayout.ReadyVersions(InstallRoot).FirstOrDefault(v => v.Version > current);
-        // When nothing qualifies, FirstOrDefault returns the default tuple, whose Folder is null,
+        // When nothing qualifies, FirstOrDefault returns the default tuple, whose Dir is null,
         // and that is the test for none here.
-        return next.Folder is null ? null : (LauncherLayout.Format(next.Version), next.Folder);
+        return next.Dir is null ? null : (LauncherLayout.Format(next.Version), next.Dir);
     }
 
     /// <summary>Every reason this release cannot be applied, or null when it can.</summary>

@@ -791,6 +791,34 @@ public sealed class TaltaTiaApiClient : IBuildDownloader, ILauncherReleaseSource
         => PostAuthed<BuildDto>(ApiRoutes.DeveloperGameBuilds(gameId), req, ct);
 
     /// <summary>
+    /// Sends one file of a build, resumably: asks the server how much it holds, then sends the rest in slices of <see cref="BuildRules.UploadChunkSize"/>. <paramref name="onServerBytes"/> receives how many bytes of this file the server holds.
+    /// </summary>
+    public async Task UploadBlobAsync(Guid buildId, string sha256, string filePath, Action<long>? onServerBytes = null, CancellationToken ct = default)
+    {
+        var route = ApiRoutes.DeveloperBuildUpload(buildId, sha256);
+        var status = await GetAuthed<UploadStatusDto>(route, ct);
+        onServerBytes?.Invoke(status.Received);
+        while (!status.Complete)
+        {
+            var from = status.Received;
+            var length = Math.Min(BuildRules.UploadChunkSize, status.Size - from);
+            using var resp = await SendAuthed(() =>
+            {
+                var content = new FileUploadContent(filePath, from, length, null);
+                content.Headers.ContentRange = length > 0
+                    ? new ContentRangeHeaderValue(from, from + length - 1, status.Size)
+                    : new ContentRangeHeaderValue(status.Size);
+                return new HttpRequestMessage(HttpMethod.Put, route) { Content = content };
+            }, HttpCompletionOption.ResponseContentRead, ct, transfer: true);
+            await EnsureOk(resp, ct);
+            status = await resp.Content.ReadFromJsonAsync<UploadStatusDto>(ct) ?? throw new ApiException("Empty reply from the server.");
+            onServerBytes?.Invoke(status.Received);
+            // A server that takes nothing and is not done would loop for ever.
+            if (!status.Complete && status.Received <= from) throw new ApiException("The server did not accept the upload.");
+        }
+    }
+
+    /// <summary>
     /// Publishing is a POST by build id alone, with no game id in the route.
     /// </summary>
     public Task<BuildDto> PublishBuildAsync(Guid buildId, CancellationToken ct = default)
