@@ -168,6 +168,15 @@ public sealed partial class CommunityViewModel : ViewModelBase
     [RelayCommand]
     public Task OpenHubAsync(HubSummaryDto h) => OpenHubByIdAsync(h.GameId);
 
+    /// <summary>
+    /// Enter or a double-tap on the hub list opens the hub when a search has narrowed the list to
+    /// one; the hub and thread panes keep Enter for their text boxes.
+    /// </summary>
+    public void ActivateSelected()
+    {
+        if (IsHubs && Hubs.Count == 1) _ = OpenHubAsync(Hubs[0]);
+    }
+
     public Task OpenHubByIdAsync(Guid gameId) => Run(async () =>
     {
         await LoadHubAsync(gameId);

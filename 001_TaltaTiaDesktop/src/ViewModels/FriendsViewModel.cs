@@ -328,6 +328,18 @@ public sealed partial class FriendsViewModel : ViewModelBase
     [RelayCommand]
     public void CloseChat() => SelectedFriend = null;
 
+    // Opens a friend's chat from the keyboard: selecting them loads the conversation; when they
+    // are already selected, only the messages after the last one shown are fetched.
+    public Task OpenAsync(FriendItemViewModel f)
+    {
+        if (!ReferenceEquals(SelectedFriend, f))
+        {
+            SelectedFriend = f;
+            return Task.CompletedTask;
+        }
+        return Run(() => LoadChatAsync(f, full: false), chat: true);
+    }
+
     [RelayCommand]
     public async Task SendAsync()
     {

@@ -16,11 +16,6 @@ namespace TaltaTia.Desktop.Views;
 
 public partial class CommunityView : UserControl
 {
-    public CommunityView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Registers key controls in a new name scope so lookups by name work.
     /// </summary>
@@ -67,7 +62,7 @@ public partial class CommunityView : UserControl
                         Classes = { "accent" },
                         Content = "Sign in",
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        [!Button.CommandProperty] = new Binding("OpenAccountCommand"),
+                        [!Button.CommandProperty] = new Binding("OpenProfileCommand"),
                     },
                 },
             },
@@ -86,19 +81,19 @@ public partial class CommunityView : UserControl
         {
             Name = "HubSearch",
             PlaceholderText = "Find a game's community",
-            [!TextBox.TextProperty] = new Binding("HubQuery"),
+            [!TextBox.TextProperty] = new Binding("Search"),
         };
         hubSearch.KeyBindings.Add(new KeyBinding
         {
             Gesture = KeyGesture.Parse("Enter"),
-            [!KeyBinding.CommandProperty] = new Binding("DataContext.SearchHubsCommand") { Source = hubSearch },
+            [!KeyBinding.CommandProperty] = new Binding("DataContext.LoadHubsCommand") { Source = hubSearch },
         });
 
         var hubList = new ItemsControl
         {
             Name = "HubList",
             [!ItemsControl.ItemsSourceProperty] = new Binding("Hubs"),
-            ItemTemplate = new FuncDataTemplate<HubSummaryDto>((_, _) => BuildHubItem()),
+            ItemTemplate = HubTileTemplate,
         };
 
         var hubsView = new Grid
@@ -106,7 +101,7 @@ public partial class CommunityView : UserControl
             Name = "HubsView",
             [Grid.RowProperty] = 1,
             RowDefinitions = new RowDefinitions("Auto,12,*"),
-            [!IsVisibleProperty] = new Binding("ShowHubs"),
+            [!IsVisibleProperty] = new Binding("IsHubs"),
             Children =
             {
                 new Grid
@@ -125,7 +120,7 @@ public partial class CommunityView : UserControl
                         {
                             [Grid.ColumnProperty] = 2,
                             Content = "Search",
-                            [!Button.CommandProperty] = new Binding("SearchHubsCommand"),
+                            [!Button.CommandProperty] = new Binding("LoadHubsCommand"),
                         },
                     },
                 },
@@ -175,7 +170,7 @@ public partial class CommunityView : UserControl
         var newTitle = new TextBox
         {
             Name = "NewTitle",
-            [!TextBox.TextProperty] = new Binding("NewThreadTitle"),
+            [!TextBox.TextProperty] = new Binding("NewTitle"),
             PlaceholderText = "Title",
             MaxLength = 120,
         };
@@ -183,7 +178,7 @@ public partial class CommunityView : UserControl
         var newBody = new TextBox
         {
             Name = "NewBody",
-            [!TextBox.TextProperty] = new Binding("NewThreadBody"),
+            [!TextBox.TextProperty] = new Binding("NewBody"),
             PlaceholderText = "What do you want to say?",
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
@@ -241,7 +236,7 @@ public partial class CommunityView : UserControl
             Name = "HubView",
             [Grid.RowProperty] = 1,
             ColumnDefinitions = new ColumnDefinitions("*,18,320"),
-            [!IsVisibleProperty] = new Binding("ShowHub"),
+            [!IsVisibleProperty] = new Binding("IsHub"),
             Children =
             {
                 new ScrollViewer
@@ -271,7 +266,7 @@ public partial class CommunityView : UserControl
                             {
                                 Classes = { "muted" },
                                 Text = "You can't post in this game's community.",
-                                [!IsVisibleProperty] = new Binding("CannotPost"),
+                                [!IsVisibleProperty] = new Binding("IsBanned"),
                             },
                             new Border
                             {
@@ -319,7 +314,7 @@ public partial class CommunityView : UserControl
                 new ScrollViewer
                 {
                     [Grid.ColumnProperty] = 2,
-                    [!IsVisibleProperty] = new Binding("IsModerator"),
+                    [!IsVisibleProperty] = new Binding("CanModerate"),
                     Content = new StackPanel
                     {
                         Spacing = 12,
@@ -357,7 +352,7 @@ public partial class CommunityView : UserControl
         var lockThread = new Button
         {
             Name = "LockThread",
-            [!ContentControl.ContentProperty] = new Binding("LockLabel"),
+            [!ContentControl.ContentProperty] = new Binding("LockText"),
             [!Button.CommandProperty] = new Binding("ToggleLockCommand"),
         };
 
@@ -367,19 +362,19 @@ public partial class CommunityView : UserControl
             [Grid.ColumnProperty] = 2,
             Orientation = Orientation.Horizontal,
             Spacing = 6,
-            [!IsVisibleProperty] = new Binding("CanModerate"),
+            [!IsVisibleProperty] = new Binding("ThreadCanModerate"),
             Children =
             {
                 new Button
                 {
-                    [!ContentControl.ContentProperty] = new Binding("PinLabel"),
+                    [!ContentControl.ContentProperty] = new Binding("PinText"),
                     [!Button.CommandProperty] = new Binding("TogglePinCommand"),
                 },
                 lockThread,
                 new Button
                 {
-                    [!ContentControl.ContentProperty] = new Binding("HideLabel"),
-                    [!Button.CommandProperty] = new Binding("ToggleHiddenCommand"),
+                    [!ContentControl.ContentProperty] = new Binding("RemoveText"),
+                    [!Button.CommandProperty] = new Binding("ToggleRemoveCommand"),
                 },
             },
         };
@@ -396,7 +391,7 @@ public partial class CommunityView : UserControl
         {
             Name = "PostList",
             [!ItemsControl.ItemsSourceProperty] = new Binding("Posts"),
-            ItemTemplate = new FuncDataTemplate<PostItemViewModel>((_, _) => BuildPostItem()),
+            ItemTemplate = PostCardTemplate,
         };
 
         var replyText = new TextBox
@@ -415,7 +410,7 @@ public partial class CommunityView : UserControl
             Name = "PostReply",
             Classes = { "accent" },
             Content = "Reply",
-            [!Button.CommandProperty] = new Binding("PostReplyCommand"),
+            [!Button.CommandProperty] = new Binding("ReplyCommand"),
             [!IsEnabledProperty] = new Binding("!IsBusy"),
         };
 
@@ -423,7 +418,7 @@ public partial class CommunityView : UserControl
         {
             Name = "ThreadView",
             [Grid.RowProperty] = 1,
-            [!IsVisibleProperty] = new Binding("ShowThread"),
+            [!IsVisibleProperty] = new Binding("IsThread"),
             Content = new StackPanel
             {
                 Spacing = 12,
@@ -450,7 +445,7 @@ public partial class CommunityView : UserControl
                     {
                         Classes = { "muted" },
                         Text = "This discussion is locked: no new replies.",
-                        [!IsVisibleProperty] = new Binding("IsThreadLocked"),
+                        [!IsVisibleProperty] = new Binding("ShowLockedNote"),
                     },
                     postList,
                     new StackPanel
@@ -462,13 +457,13 @@ public partial class CommunityView : UserControl
                             new Button
                             {
                                 Content = "‹ Previous",
-                                [!Button.CommandProperty] = new Binding("PreviousPageCommand"),
-                                [!IsVisibleProperty] = new Binding("HasPreviousPage"),
+                                [!Button.CommandProperty] = new Binding("PrevPageCommand"),
+                                [!IsVisibleProperty] = new Binding("HasPrevPage"),
                             },
                             new TextBlock
                             {
                                 Classes = { "muted" },
-                                [!TextBlock.TextProperty] = new Binding("PageLabel"),
+                                [!TextBlock.TextProperty] = new Binding("PageText"),
                                 VerticalAlignment = VerticalAlignment.Center,
                             },
                             new Button
@@ -513,7 +508,7 @@ public partial class CommunityView : UserControl
                         {
                             Classes = { "card" },
                             Padding = new Thickness(12),
-                            [!IsVisibleProperty] = new Binding("NeedsDisplayName"),
+                            [!IsVisibleProperty] = new Binding("NeedsName"),
                             Child = new Grid
                             {
                                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -530,7 +525,7 @@ public partial class CommunityView : UserControl
                                         [Grid.ColumnProperty] = 1,
                                         Classes = { "accent" },
                                         Content = "Choose a name",
-                                        [!Button.CommandProperty] = new Binding("OpenAccountCommand"),
+                                        [!Button.CommandProperty] = new Binding("OpenProfileCommand"),
                                     },
                                 },
                             },

@@ -1,10 +1,9 @@
 /*
- * Loads the XAML layout, then sends double-taps and Enter presses anywhere in the view to the view
+ * Builds the layout, then sends double-taps and Enter presses anywhere in the view to the view
  * model's ActivateSelected.
  */
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using TaltaTia.Desktop.ViewModels;
 
 namespace TaltaTia.Desktop.Views;
@@ -13,7 +12,8 @@ public partial class CommunityView : UserControl
 {
     public CommunityView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        NetOverride.AttachIfDev(this);
         AddHandler(Avalonia.Input.InputElement.DoubleTappedEvent,
             Activate, RoutingStrategies.Bubble);
         // Tunnel routing sees Enter before child controls do, and leaves it unhandled.

@@ -55,22 +55,22 @@ public partial class CommunityView : UserControl
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 
         var author = new TextBlock();
-        author.Bind(TextBlock.TextProperty, new Binding("Author.DisplayName"));
+        author.Bind(TextBlock.TextProperty, new Binding("Post.AuthorName"));
         author.FontWeight = FontWeight.SemiBold;
         header.Children.Add(author);
 
         var roleText = new TextBlock();
-        roleText.Bind(TextBlock.TextProperty, new Binding("RoleLabel"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         roleText.FontSize = 10;
-        header.Children.Add(Badge("HasRole", roleText));
+        header.Children.Add(Badge("HasBadge", roleText));
 
-        // The label is fixed text; only the badge's visibility is bound, to IsRemoved.
-        header.Children.Add(Badge("IsRemoved", new TextBlock { Text = "REMOVED", FontSize = 10 }));
+        // The label is fixed text; only the badge's visibility is bound, to ShowRemovedTag.
+        header.Children.Add(Badge("ShowRemovedTag", new TextBlock { Text = "REMOVED", FontSize = 10 }));
 
         var time = new TextBlock();
         time.Classes.Add("muted");
         time.FontSize = 12;
-        time.Bind(TextBlock.TextProperty, new Binding("CreatedAtText"));
+        time.Bind(TextBlock.TextProperty, new Binding("Meta"));
         time.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(time);
 
@@ -78,7 +78,7 @@ public partial class CommunityView : UserControl
 
         // Post text, hidden while it is being edited.
         var body = new SelectableTextBlock();
-        body.Bind(TextBlock.TextProperty, new Binding("Body"));
+        body.Bind(TextBlock.TextProperty, new Binding("Text"));
         body.TextWrapping = TextWrapping.Wrap;
         // The "!" prefix negates the bound value, and the edit form is shown on IsEditing, so the
         // post text and the edit box are never visible together.
@@ -106,7 +106,7 @@ public partial class CommunityView : UserControl
         content.Children.Add(FormPanel(
             "IsReporting",
             reportBox,
-            ActionButton("Send report", "SubmitReportCommand", null),
+            ActionButton("Send report", "SendReportCommand", null),
             ActionButton("Cancel", "CancelReportCommand", "ghost")));
 
         // Ban form.
@@ -117,38 +117,38 @@ public partial class CommunityView : UserControl
         content.Children.Add(FormPanel(
             "IsBanning",
             banBox,
-            ActionButton("Ban from this hub", "ConfirmBanCommand", null),
+            ActionButton("Ban from this hub", "BanAuthorCommand", null),
             ActionButton("Cancel", "CancelBanCommand", "ghost")));
 
         // Actions.
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
 
         // Edit and Delete both bind to CanEdit, so they always appear or hide as a pair.
-        var edit = ActionButton("Edit", "BeginEditCommand", "ghost");
+        var edit = ActionButton("Edit", "EditPostCommand", "ghost");
         edit.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
         actions.Children.Add(edit);
 
-        var delete = ActionButton("Delete", "DeleteCommand", "ghost");
+        var delete = ActionButton("Delete", "DeletePostCommand", "ghost");
         delete.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
         actions.Children.Add(delete);
 
-        var report = ActionButton("Report", "BeginReportCommand", "ghost");
+        var report = ActionButton("Report", "StartReportCommand", "ghost");
         report.Bind(Visual.IsVisibleProperty, new Binding("CanReport"));
         actions.Children.Add(report);
 
         var moderate = new Button();
         moderate.Classes.Add("ghost");
-        // The label comes from RemoveToggleLabel, so one button serves both directions of the
+        // The label comes from ModerateText, so one button serves both directions of the
         // toggle. It is built by hand because ActionButton only takes fixed text content.
-        moderate.Bind(ContentControl.ContentProperty, new Binding("RemoveToggleLabel"));
+        moderate.Bind(ContentControl.ContentProperty, new Binding("ModerateText"));
         moderate.Bind(Visual.IsVisibleProperty, new Binding("CanModerate"));
-        moderate.Bind(Button.CommandProperty, HubCommand("ToggleRemovedCommand"));
+        moderate.Bind(Button.CommandProperty, HubCommand("ToggleRemovePostCommand"));
         // A Binding with no path yields the DataContext itself, so the command receives the post
         // view model.
         moderate.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(moderate);
 
-        var ban = ActionButton("Ban author", "BeginBanCommand", "ghost");
+        var ban = ActionButton("Ban author", "StartBanCommand", "ghost");
         ban.Bind(Visual.IsVisibleProperty, new Binding("CanBan"));
         actions.Children.Add(ban);
 

@@ -91,7 +91,7 @@ public partial class FriendsView : UserControl
             grid.Children.Add(badge);
 
             var unreadCount = new TextBlock { FontSize = 11 };
-            unreadCount.Bind(TextBlock.TextProperty, new Binding("UnreadCount"));
+            unreadCount.Bind(TextBlock.TextProperty, new Binding("Unread"));
             badge.Child = unreadCount;
 
             return grid;
@@ -115,7 +115,7 @@ public partial class FriendsView : UserControl
             cancel.Classes.Add("ghost");
             // The row's data context is the request item, so the command is read from the data
             // context of the nearest ItemsControl ancestor instead.
-            cancel.Bind(Button.CommandProperty, new Binding("DataContext.CancelRequestCommand")
+            cancel.Bind(Button.CommandProperty, new Binding("DataContext.DeclineCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

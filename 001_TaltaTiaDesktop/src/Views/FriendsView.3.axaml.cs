@@ -2,9 +2,9 @@
  * Builds two list item templates in code for a friends screen: a row for a blocked player with an
  * unblock button, and a chat line drawn as a bubble. Each builder returns a new control tree, and
  * its bindings resolve against the item in that row's data context. The blocked-player row reads
- * PlayerName, and the chat line reads Text, Timestamp and IsUser. The unblock button gets its
+ * DisplayName, and the chat line reads Text, Time and Mine. The unblock button gets its
  * command from the enclosing list rather than from the item. The chat template always builds both
- * bubbles and lets IsUser decide which one is shown.
+ * bubbles and lets Mine decide which one is shown.
  */
 #pragma warning disable 1591
 
@@ -36,7 +36,7 @@ namespace TaltaTia.Desktop.Views
                 {
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                playerNameText.Bind(TextBlock.TextProperty, new Binding("PlayerName"));
+                playerNameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
                 grid.Children.Add(playerNameText);
 
                 var unblockButton = new Button
@@ -79,9 +79,9 @@ namespace TaltaTia.Desktop.Views
                     HorizontalAlignment = HorizontalAlignment.Right,
                     MaxWidth = 520
                 };
-                // The other bubble binds to the negation of IsUser, so for any true or false value
+                // The other bubble binds to the negation of Mine, so for any true or false value
                 // exactly one bubble is visible.
-                userBubble.Bind(Visual.IsVisibleProperty, new Binding("IsUser"));
+                userBubble.Bind(Visual.IsVisibleProperty, new Binding("Mine"));
                 panel.Children.Add(userBubble);
 
                 var userStack = new StackPanel();
@@ -100,7 +100,7 @@ namespace TaltaTia.Desktop.Views
                     FontSize = 11,
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                userTimestamp.Bind(TextBlock.TextProperty, new Binding("Timestamp"));
+                userTimestamp.Bind(TextBlock.TextProperty, new Binding("Time"));
                 userStack.Children.Add(userTimestamp);
 
                 var otherBubble = new Border
@@ -109,7 +109,7 @@ namespace TaltaTia.Desktop.Views
                     HorizontalAlignment = HorizontalAlignment.Left,
                     MaxWidth = 520
                 };
-                otherBubble.Bind(Visual.IsVisibleProperty, new Binding("!IsUser"));
+                otherBubble.Bind(Visual.IsVisibleProperty, new Binding("!Mine"));
                 panel.Children.Add(otherBubble);
 
                 var otherStack = new StackPanel();
@@ -129,7 +129,7 @@ namespace TaltaTia.Desktop.Views
                     Classes = { "muted" },
                     FontSize = 11
                 };
-                otherTimestamp.Bind(TextBlock.TextProperty, new Binding("Timestamp"));
+                otherTimestamp.Bind(TextBlock.TextProperty, new Binding("Time"));
                 otherStack.Children.Add(otherTimestamp);
 
                 return panel;

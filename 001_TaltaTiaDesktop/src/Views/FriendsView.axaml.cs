@@ -103,7 +103,7 @@ public partial class FriendsView : UserControl
                         Classes = { "accent" },
                         Content = "Sign in",
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        [!Button.CommandProperty] = new Binding("OpenAccountCommand"),
+                        [!Button.CommandProperty] = new Binding("OpenProfileCommand"),
                     },
                 },
             },
@@ -116,7 +116,7 @@ public partial class FriendsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             Padding = new Thickness(32),
-            [!IsVisibleProperty] = new Binding("NeedsDisplayName"),
+            [!IsVisibleProperty] = new Binding("ShowNeedsName"),
             Child = new StackPanel
             {
                 Spacing = 14,
@@ -140,7 +140,7 @@ public partial class FriendsView : UserControl
                         Classes = { "accent" },
                         Content = "Choose a name",
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        [!Button.CommandProperty] = new Binding("OpenAccountCommand"),
+                        [!Button.CommandProperty] = new Binding("OpenProfileCommand"),
                     }, "ChooseName"),
                 },
             },
@@ -178,7 +178,7 @@ public partial class FriendsView : UserControl
                             {
                                 Classes = { "ghost" },
                                 Content = "Get a new code",
-                                [!Button.CommandProperty] = new Binding("RegenerateCodeCommand"),
+                                [!Button.CommandProperty] = new Binding("NewFriendCodeCommand"),
                                 [ToolTip.TipProperty] = "The old code stops working",
                             },
                         },
@@ -246,7 +246,7 @@ public partial class FriendsView : UserControl
                     Named(new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("GameInvites"),
-                        ItemTemplate = new FuncDataTemplate<GameInviteItemViewModel>((_, _) => BuildGameInviteRow()),
+                        ItemTemplate = GameInviteTemplate,
                     }, "GameInviteList"),
                 },
             },
@@ -265,7 +265,7 @@ public partial class FriendsView : UserControl
                     Named(new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Incoming"),
-                        ItemTemplate = new FuncDataTemplate<FriendRequestItemViewModel>((_, _) => BuildIncomingRow()),
+                        ItemTemplate = FriendRequestTemplate,
                     }, "IncomingList"),
                 },
             },
@@ -284,7 +284,7 @@ public partial class FriendsView : UserControl
                     {
                         Classes = { "muted" },
                         TextWrapping = TextWrapping.Wrap,
-                        [!IsVisibleProperty] = new Binding("HasNoFriends"),
+                        [!IsVisibleProperty] = new Binding("IsEmpty"),
                         Text = "No friends yet. Share your friend code, or add someone's.",
                     },
                     Named(new ListBox
@@ -292,7 +292,7 @@ public partial class FriendsView : UserControl
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Friends"),
                         [!ListBox.SelectedItemProperty] = new Binding("SelectedFriend"),
                         Background = new ImmutableSolidColorBrush(Colors.Transparent),
-                        ItemTemplate = new FuncDataTemplate<FriendItemViewModel>((_, _) => BuildFriendRow()),
+                        ItemTemplate = new FuncDataTemplate<FriendItemViewModel>((_, _) => (Control)TemplateBuilder.Build_3(null!)),
                     }, "FriendList"),
                 },
             },
@@ -311,7 +311,7 @@ public partial class FriendsView : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Outgoing"),
-                        ItemTemplate = new FuncDataTemplate<FriendRequestItemViewModel>((_, _) => BuildOutgoingRow()),
+                        ItemTemplate = new FuncDataTemplate<FriendRequestItemViewModel>((_, _) => (Control)TemplateBuilder.Build_4(null!)),
                     },
                 },
             },
@@ -330,7 +330,7 @@ public partial class FriendsView : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Blocked"),
-                        ItemTemplate = new FuncDataTemplate<BlockedPlayerDto>((_, _) => BuildBlockedRow()),
+                        ItemTemplate = new FuncDataTemplate<BlockedPlayerDto>((_, _) => (Control)TemplateBuilders.Build_5(null!)),
                     },
                 },
             },
@@ -358,7 +358,7 @@ public partial class FriendsView : UserControl
                             new TextBlock
                             {
                                 Classes = { "muted" },
-                                [!TextBlock.TextProperty] = new Binding("ChatSubtitle"),
+                                [!TextBlock.TextProperty] = new Binding("ChatStatus"),
                             },
                         },
                     },
@@ -374,7 +374,7 @@ public partial class FriendsView : UserControl
                             {
                                 Classes = { "ghost" },
                                 Content = "Remove friend",
-                                [!IsVisibleProperty] = new Binding("!IsBlockPromptOpen"),
+                                [!IsVisibleProperty] = new Binding("!IsConfirmingBlock"),
                                 [!Button.CommandProperty] = new Binding("RemoveFriendCommand"),
                                 [!Button.CommandParameterProperty] = new Binding("SelectedFriend"),
                             },
@@ -383,7 +383,7 @@ public partial class FriendsView : UserControl
                                 Classes = { "ghost" },
                                 Content = "Block",
                                 [!Button.CommandProperty] = new Binding("AskBlockCommand"),
-                                [!IsVisibleProperty] = new Binding("!IsBlockPromptOpen"),
+                                [!IsVisibleProperty] = new Binding("!IsConfirmingBlock"),
                             },
                             new TextBlock
                             {
@@ -394,7 +394,7 @@ public partial class FriendsView : UserControl
                             Named(new Button
                             {
                                 Content = "Block",
-                                [!Button.CommandProperty] = new Binding("ConfirmBlockCommand"),
+                                [!Button.CommandProperty] = new Binding("BlockSelectedCommand"),
                                 [!IsVisibleProperty] = new Binding("IsConfirmingBlock"),
                             }, "ConfirmBlock"),
                             new Button
@@ -415,8 +415,8 @@ public partial class FriendsView : UserControl
             Padding = new Thickness(20, 10, 20, 10),
             Content = Named(new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("ChatLines"),
-                ItemTemplate = new FuncDataTemplate<ChatLineViewModel>((_, _) => BuildChatLine()),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("Messages"),
+                ItemTemplate = new FuncDataTemplate<ChatLineViewModel>((_, _) => (Control)TemplateBuilders.Build_6(null!)),
             }, "ChatLines"),
         }, "ChatScroll");
 
@@ -430,7 +430,7 @@ public partial class FriendsView : UserControl
         draft.KeyBindings.Add(new KeyBinding
         {
             Gesture = new KeyGesture(Key.Enter),
-            [!KeyBinding.CommandProperty] = new Binding("DataContext.SendChatCommand") { Source = draft },
+            [!KeyBinding.CommandProperty] = new Binding("DataContext.SendCommand") { Source = draft },
         });
 
         var composer = new StackPanel
@@ -442,10 +442,10 @@ public partial class FriendsView : UserControl
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("ChatError"),
+                    [!TextBlock.TextProperty] = new Binding("ChatMessage"),
                     Foreground = warn,
                     TextWrapping = TextWrapping.Wrap,
-                    [!IsVisibleProperty] = new Binding("ChatError") { Converter = ObjectConverters.IsNotNull },
+                    [!IsVisibleProperty] = new Binding("ChatMessage") { Converter = ObjectConverters.IsNotNull },
                 },
                 new Grid
                 {
@@ -458,7 +458,7 @@ public partial class FriendsView : UserControl
                             [Grid.ColumnProperty] = 2,
                             Classes = { "accent" },
                             Content = "Send",
-                            [!Button.CommandProperty] = new Binding("SendChatCommand"),
+                            [!Button.CommandProperty] = new Binding("SendCommand"),
                         }, "SendChat"),
                     },
                 },
@@ -468,7 +468,7 @@ public partial class FriendsView : UserControl
         var chatPanel = Named(new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,*,Auto"),
-            [!IsVisibleProperty] = new Binding("ShowChat"),
+            [!IsVisibleProperty] = new Binding("HasChat"),
             Children = { chatHeader, chatScroll, composer },
         }, "ChatPanel");
 
@@ -513,7 +513,7 @@ public partial class FriendsView : UserControl
         var friendsMain = Named(new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("360,18,*"),
-            [!IsVisibleProperty] = new Binding("ShowFriends"),
+            [!IsVisibleProperty] = new Binding("ShowMain"),
             Children =
             {
                 new ScrollViewer

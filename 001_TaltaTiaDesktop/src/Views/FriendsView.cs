@@ -65,12 +65,12 @@ public partial class FriendsView : UserControl
         };
         // Plain paths like this resolve against the row's DataContext, which is the item view
         // model.
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Text"));
         text.Children.Add(title);
 
         var detail = new TextBlock { FontSize = 12 };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        detail.Bind(TextBlock.TextProperty, new Binding("When"));
         text.Children.Add(detail);
         grid.Children.Add(text);
 
@@ -107,7 +107,7 @@ public partial class FriendsView : UserControl
 
         var detail = new TextBlock { FontSize = 12 };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        detail.Bind(TextBlock.TextProperty, new Binding("When"));
         text.Children.Add(detail);
         grid.Children.Add(text);
 
@@ -116,13 +116,13 @@ public partial class FriendsView : UserControl
         var accept = new Button { Content = "Accept" };
         Grid.SetColumn(accept, 1);
         accept.Classes.Add("accent");
-        accept.Bind(Button.CommandProperty, ParentCommandBinding("AcceptRequestCommand"));
+        accept.Bind(Button.CommandProperty, ParentCommandBinding("AcceptCommand"));
         accept.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(accept);
 
         var decline = new Button { Content = "Decline" };
         Grid.SetColumn(decline, 3);
-        decline.Bind(Button.CommandProperty, ParentCommandBinding("DeclineRequestCommand"));
+        decline.Bind(Button.CommandProperty, ParentCommandBinding("DeclineCommand"));
         decline.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(decline);
 

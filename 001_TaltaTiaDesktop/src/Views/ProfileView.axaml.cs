@@ -4,14 +4,13 @@
  */
 using System;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using TaltaTia.Desktop.ViewModels;
 
 namespace TaltaTia.Desktop.Views;
 
 public partial class ProfileView : UserControl {
-    public ProfileView() => InitializeComponent();
-
     // Copies the recovery codes with the real clipboard API.
     private async void CopyCodes_Click(object? sender, RoutedEventArgs e) {
         // Returns without doing anything unless a ProfileViewModel with a Security object holds a
