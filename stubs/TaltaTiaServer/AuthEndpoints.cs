@@ -27,13 +27,12 @@ public static class AuthEndpoints
         app.MapPost("/api/auth/register", (RegisterRequest req) =>
         {
             var email = (req.Email ?? "").Trim();
-            if (email.Length is < 3 or > 254 || !email.Contains('@') || email.StartsWith('@') || email.EndsWith('@'))
-                throw ApiError.Invalid("Email", "Enter a valid email address.");
+            CheckEmail(email);
             CheckNewPassword(req.Password);
             lock (store.Sync)
             {
                 if (store.FindByEmail(email) is not null) throw new ApiError(409, "An account with that email already exists. Sign in instead.");
-                var a = new Account { Email = email, CreatedUtc = store.Now, DisplayName = email[..email.IndexOf('@')] };
+                var a = new Account { Email = email, CreatedUtc = store.Now, DisplayName = email };
                 a.PasswordHash = Store.HashPassword(a, req.Password);
                 store.Accounts[a.Id] = a;
                 return Results.Ok();
@@ -61,6 +60,12 @@ public static class AuthEndpoints
         {
             lock (store.Sync) return store.Refresh(req.RefreshToken);
         });
+    }
+
+    public static void CheckEmail(string email)
+    {
+        if (email.Length is < 3 or > 254 || !email.Contains('@') || email.StartsWith('@') || email.EndsWith('@') || email.Any(char.IsWhiteSpace))
+            throw ApiError.Invalid("Email", "Enter a valid email address.");
     }
 
     public static void CheckNewPassword(string? password)
