@@ -12,7 +12,7 @@ public sealed record InstallProgress(
     long BytesTotal,
     int FilesDone,
     int FilesTotal,
-    string CurrentFile)
+    string? CurrentFile)
 {
     /// <summary>
     /// Bytes win when their total is nonzero, e.g. 50 of 200 gives 0.25; with both totals zero it

@@ -3,8 +3,6 @@
  * identity to the launcher service.
  */
 using Avalonia.Media;
-using TaltaTia.Games;
-using TaltaTia.Launching;
 using CommunityToolkit.Mvvm.Input;
 
 namespace TaltaTia.Desktop.ViewModels;
@@ -19,17 +17,4 @@ namespace TaltaTia.Desktop.ViewModels;
 /// </summary>
 public sealed partial class ExternalGameViewModel
 {
-    [RelayCommand]
-    private async void Play()
-    {
-        // Any exception from the launch is caught and dropped, so a failed start leaves the card
-        // unchanged and never reaches the caller.
-        try
-        {
-            await _launcher.LaunchAsync(_identity);
-        }
-        catch (Exception)
-        {
-        }
-    }
 }

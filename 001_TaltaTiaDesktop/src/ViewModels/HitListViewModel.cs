@@ -51,6 +51,7 @@ public sealed partial class HitListViewModel(AppServices services, Func<string, 
         // Sign-in status is computed, not stored, so the view is told to re-read it on every load.
         OnPropertyChanged(nameof(IsSignedIn));
         OnPropertyChanged(nameof(NeedsSignIn));
+        OnPropertyChanged(nameof(IsEmpty));
         Message = null;
         // When signed out, rows are cleared and the load stops without an API call; IsLoading is
         // never set on this path.

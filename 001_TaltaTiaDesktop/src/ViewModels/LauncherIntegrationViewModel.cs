@@ -3,11 +3,9 @@
  * raises change notifications for bindings.
  */
 using System.Runtime.CompilerServices;
-using TaltaTia.Games;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media;
-using PellaRo.Platform.Windows;
 
 namespace TaltaTia.Desktop.ViewModels;
 

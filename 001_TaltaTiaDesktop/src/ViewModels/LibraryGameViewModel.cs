@@ -63,9 +63,9 @@ public sealed partial class LibraryGameViewModel : ObservableObject
     public DownloadJob? Job { get; private set; }
 
     /// <summary>
-    /// A change of IsRunning raises only the five properties named here.
+    /// A change of IsRunning raises only the six properties named here.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusText), nameof(PrimaryText), nameof(CanPrimary), nameof(ShowUninstall), nameof(ShowRepair))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusText), nameof(PrimaryText), nameof(CanPrimary), nameof(ShowUpdate), nameof(ShowUninstall), nameof(ShowRepair))]
     private bool isRunning;
 
     [ObservableProperty]

@@ -18,7 +18,7 @@ namespace TaltaTia.Desktop.ViewModels;
 /// <summary>
 /// The launcher's library.
 /// </summary>
-public sealed class LibraryViewModel : ViewModelBase
+public sealed partial class LibraryViewModel : ViewModelBase
 {
     private readonly AppServices _services;
     private readonly DownloadsViewModel _downloads;
