@@ -63,7 +63,7 @@ public sealed partial class GameDetailViewModel : ViewModelBase
                 : "Not for sale yet"));
         }
         facts.Add(new GameFact("Platform", "Windows"));
-        Facts = new ObservableCollectionLike<GameFact>(facts);
+        Facts = facts;
 
         // Setting Selected here runs OnSelectedChanged, which marks the first tile as selected; it
         // stays null when the game has no media.

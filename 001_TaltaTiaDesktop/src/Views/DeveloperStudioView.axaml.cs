@@ -1,13 +1,12 @@
 /*
  * Builds the game list's item template: each entry is a small vertical panel whose two text lines
- * are bound to the item's name and description, not copied from it.
+ * are bound to the item's title and status, not copied from it.
  */
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Messaging;
 using TaltaTia.Desktop.ViewModels;
-using TaltaTia.Desktop.Messages;
 using Avalonia.Layout;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
@@ -42,7 +41,7 @@ namespace TaltaTia.Desktop.Views
                     FontWeight = FontWeight.SemiBold
                 };
                 // Using nameof keeps the binding path in step if the property is renamed.
-                nameText.Bind(TextBlock.TextProperty, new Binding(nameof(DeveloperGameItem.Name)));
+                nameText.Bind(TextBlock.TextProperty, new Binding(nameof(DeveloperGameItem.Title)));
                 panel.Children.Add(nameText);
 
                 var detailText = new TextBlock
@@ -52,7 +51,7 @@ namespace TaltaTia.Desktop.Views
                 };
                 // The class only tags the text; its look comes from any style selecting "muted".
                 detailText.Classes.Add("muted");
-                detailText.Bind(TextBlock.TextProperty, new Binding(nameof(DeveloperGameItem.Description)));
+                detailText.Bind(TextBlock.TextProperty, new Binding(nameof(DeveloperGameItem.Status)));
                 panel.Children.Add(detailText);
 
                 return panel;

@@ -16,6 +16,9 @@ public partial class DeveloperStudioView : UserControl
     public DeveloperStudioView()
     {
         InitializeComponent(true);
+        // The game and build rows are built in code; the media rows use the markup's template.
+        GameList.ItemTemplate = CreateGameItemTemplate();
+        BuildList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<StudioBuildItem>((_, _) => CreateBuildItem());
     }
 
     protected override void OnDataContextChanged(System.EventArgs e)
@@ -23,10 +26,10 @@ public partial class DeveloperStudioView : UserControl
         base.OnDataContextChanged(e);
         if (DataContext is DeveloperStudioViewModel vm)
         {
-            // ??= keeps any delegate already assigned, and nothing here clears them when the data
-            // context changes later.
-            vm.PickFolder ??= PickFolderAsync;
-            vm.PickFiles ??= PickFilesAsync;
+            // The view shown last owns the pickers: a view built again for the same page takes
+            // them over from the one that has left the window.
+            vm.PickFolder = PickFolderAsync;
+            vm.PickFiles = PickFilesAsync;
         }
     }
 

@@ -9,6 +9,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -34,7 +36,7 @@ public partial class DeveloperStudioView : UserControl
         var scope = new NameScope();
 
         var title = new TextBlock { FontWeight = FontWeight.SemiBold };
-        title.Bind(TextBlock.TextProperty, new Binding("Version"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
 
         var liveBadge = new Border
         {
@@ -58,10 +60,9 @@ public partial class DeveloperStudioView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         status.Classes.Add("muted");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        // The "!" prefix negates the bound value, so the status shows only while IsStatusHidden is
-        // false.
-        status.Bind(Visual.IsVisibleProperty, new Binding("!IsStatusHidden"));
+        status.Bind(TextBlock.TextProperty, new Binding("State"));
+        // The status shows only while State has text.
+        status.Bind(Visual.IsVisibleProperty, new Binding("State") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var header = new StackPanel
         {
@@ -78,7 +79,7 @@ public partial class DeveloperStudioView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         notes.Classes.Add("muted");
-        notes.Bind(TextBlock.TextProperty, new Binding("Notes"));
+        notes.Bind(TextBlock.TextProperty, new Binding("Detail"));
 
         var details = new StackPanel { Spacing = 2 };
         details.Children.Add(header);
@@ -94,7 +95,7 @@ public partial class DeveloperStudioView : UserControl
         // Column 1 is the Auto column, so the button takes its own width and the details, left in
         // column 0, fill the star width.
         Grid.SetColumn(makeLive, 1);
-        makeLive.Bind(Button.CommandProperty, new Binding("RequestMakeLiveCommand"));
+        makeLive.Bind(Button.CommandProperty, new Binding("AskMakeLiveCommand"));
         makeLive.Bind(Visual.IsVisibleProperty, new Binding("CanMakeLive"));
 
         var row = new Grid
@@ -107,7 +108,7 @@ public partial class DeveloperStudioView : UserControl
 
         var question = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         // For a Version of "1.2.0" the question reads "Make 1.2.0 the version players get?".
-        question.Bind(TextBlock.TextProperty, new Binding("Version") { StringFormat = "Make {0} the version players get?" });
+        question.Bind(TextBlock.TextProperty, new Binding("Dto.Version") { StringFormat = "Make {0} the version players get?" });
 
         var confirmMakeLive = new Button
         {
@@ -117,9 +118,9 @@ public partial class DeveloperStudioView : UserControl
         scope.Register("ConfirmMakeLive", confirmMakeLive);
         confirmMakeLive.Classes.Add("accent");
         confirmMakeLive.Bind(Button.CommandProperty, new Binding("ConfirmMakeLiveCommand"));
-        // Confirm is disabled while IsBusy is true. Cancel has no such binding, so it stays
+        // Confirm is disabled while IsWorking is true. Cancel has no such binding, so it stays
         // enabled.
-        confirmMakeLive.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        confirmMakeLive.Bind(InputElement.IsEnabledProperty, new Binding("!IsWorking"));
 
         var cancel = new Button { Content = "Cancel" };
         cancel.Bind(Button.CommandProperty, new Binding("CancelMakeLiveCommand"));
@@ -129,7 +130,7 @@ public partial class DeveloperStudioView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 8
         };
-        confirmation.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingMakeLive"));
+        confirmation.Bind(Visual.IsVisibleProperty, new Binding("IsConfirming"));
         confirmation.Children.Add(question);
         confirmation.Children.Add(confirmMakeLive);
         confirmation.Children.Add(cancel);

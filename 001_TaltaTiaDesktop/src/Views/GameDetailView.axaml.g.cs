@@ -18,7 +18,7 @@ namespace TaltaTia.Desktop.Views {
         private static IDataTemplate CreateMediaThumbnailTemplate() =>
             new FuncDataTemplate<MediaItemViewModel>((_, _) => {
                 var preview = new Image { Stretch = Stretch.UniformToFill };
-                preview.Bind(Image.SourceProperty, new Binding(nameof(MediaItemViewModel.PreviewImage)));
+                preview.Bind(Image.SourceProperty, new Binding(nameof(MediaItemViewModel.Thumbnail)));
 
                 var playIcon = new Shapes.Path {
                     Data = Geometry.Parse("M 0,0 L 9,5.5 L 0,11 Z"),
@@ -62,8 +62,8 @@ namespace TaltaTia.Desktop.Views {
 
                 var button = new Button { Content = frame };
                 button.Classes.Add("thumb");
-                button.Bind(Button.CommandProperty, new Binding(nameof(MediaItemViewModel.JumpCommand)));
-                button.Bind(ToolTip.TipProperty, new Binding(nameof(MediaItemViewModel.JumpTooltip)));
+                button.Bind(Button.CommandProperty, new Binding(nameof(MediaItemViewModel.SelectCommand)));
+                button.Bind(ToolTip.TipProperty, new Binding(nameof(MediaItemViewModel.Caption)));
                 return button;
             });
 
