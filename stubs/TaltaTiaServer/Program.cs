@@ -40,6 +40,9 @@ public static class ServerApp
         AccountEndpoints.Map(app);
         SocialEndpoints.Map(app);
         CommunityEndpoints.Map(app);
+        StudioEndpoints.Map(app);
+        BuildEndpoints.Map(app);
+        StoreEndpoints.Map(app);
         return app;
     }
 
