@@ -32,7 +32,7 @@ public class CoreWebView2
         environment.ViewOpened();
     }
 
-    public CoreWebView2Environment Environment { get; }
+    internal CoreWebView2Environment Environment { get; }
     public CoreWebView2Profile Profile => Environment.Profile;
     public string Source { get; private set; } = "about:blank";
     public string DocumentTitle { get; private set; } = "about:blank";
@@ -54,7 +54,6 @@ public class CoreWebView2
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
     public event EventHandler<object> WindowCloseRequested;
-    public event EventHandler<object> StatusBarTextChanged;
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
 #pragma warning restore CS0067
@@ -90,6 +89,9 @@ public class CoreWebView2
         ThrowIfClosed();
         if (_index >= 0) _ = NavigateAsync(_history[_index], _index);
     }
+
+    /// <summary>Accepted to no effect: the stand-in loads no sub-resources to filter.</summary>
+    public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) => ThrowIfClosed();
 
     /// <summary>Stops the navigation under way; it completes as cancelled.</summary>
     public void Stop() => _loading?.Cancel();
@@ -135,7 +137,7 @@ public class CoreWebView2
         if (_closed) return;
         if (!IsWebScheme(entry.Uri))
         {
-            await LaunchExternalAsync(entry.Uri);
+            LaunchExternal(entry.Uri);
             return;
         }
         _loading?.Cancel();
@@ -150,11 +152,11 @@ public class CoreWebView2
             {
                 string shown = entry.Html is null ? uri
                     : "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(entry.Html));
-                CoreWebView2NavigationStartingEventArgs starting = new(shown, id, hop > 0);
+                CoreWebView2NavigationStartingEventArgs starting = new(shown);
                 NavigationStarting?.Invoke(this, starting);
                 if (starting.Cancel || cts.IsCancellationRequested)
                 {
-                    Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled, 0);
+                    Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
                     return;
                 }
                 if (new Uri(uri).Scheme == "about") break;
@@ -173,22 +175,22 @@ public class CoreWebView2
                 }
                 if (!IsWebScheme(uri))
                 {
-                    Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled, status);
-                    await LaunchExternalAsync(uri);
+                    Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+                    LaunchExternal(uri);
                     return;
                 }
             }
             if (response is not null && IsDownload(response))
             {
-                Complete(id, false, CoreWebView2WebErrorStatus.ConnectionAborted, 0);
+                // As the runtime does, a navigation that turns into a download ends aborted.
+                Complete(false, CoreWebView2WebErrorStatus.ConnectionAborted);
             }
             else
             {
                 string html = entry.Html ?? (response is null ? "" : await response.Content.ReadAsStringAsync(cts.Token));
                 cts.Token.ThrowIfCancellationRequested();
                 Commit(id, entry with { Uri = uri }, html, historyIndex, errorPage: false);
-                bool ok = status < 400;
-                Complete(id, ok, CoreWebView2WebErrorStatus.Unknown, status);
+                Complete(status < 400, CoreWebView2WebErrorStatus.Unknown);
                 response?.Dispose();
                 return;
             }
@@ -196,7 +198,7 @@ public class CoreWebView2
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             response?.Dispose();
-            Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled, status);
+            Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
             return;
         }
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException)
@@ -228,7 +230,7 @@ public class CoreWebView2
     {
         if (_closed || id != _lastNavigationId) return;
         Commit(id, new Entry(uri, null), "", historyIndex, errorPage: true);
-        Complete(id, false, status, 0);
+        Complete(false, status);
     }
 
     private void Commit(ulong id, Entry entry, string html, int? historyIndex, bool errorPage)
@@ -246,9 +248,9 @@ public class CoreWebView2
         if (Source != entry.Uri)
         {
             Source = entry.Uri;
-            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs(isNewDocument: true));
+            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
         }
-        ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs(id, errorPage));
+        ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs(errorPage));
         HistoryChanged?.Invoke(this, null);
         string title = errorPage ? new Uri(entry.Uri).Host : Title(html) ?? Regex.Replace(entry.Uri, "^https?://", "");
         if (title != DocumentTitle)
@@ -258,18 +260,14 @@ public class CoreWebView2
         }
     }
 
-    private void Complete(ulong id, bool ok, CoreWebView2WebErrorStatus status, int httpStatus)
+    private void Complete(bool ok, CoreWebView2WebErrorStatus status)
     {
-        if (!_closed) NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(id, ok, status, httpStatus));
+        if (!_closed) NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok, status));
     }
 
-    private async Task LaunchExternalAsync(string uri)
-    {
-        CoreWebView2LaunchingExternalUriSchemeEventArgs args = new(uri, "");
-        LaunchingExternalUriScheme?.Invoke(this, args);
-        // Not cancelled: this machine has no handler the stand-in could hand the URI to.
-        await args.Deferrals.WhenCompleted();
-    }
+    /// <summary>Offers the URI to the handlers; if none cancels, there is still no application here to launch.</summary>
+    private void LaunchExternal(string uri)
+        => LaunchingExternalUriScheme?.Invoke(this, new CoreWebView2LaunchingExternalUriSchemeEventArgs(uri));
 
     /// <summary>A response that is no page: an attachment, or content other than HTML or plain text.</summary>
     private static bool IsDownload(HttpResponseMessage response)
@@ -286,7 +284,6 @@ public class CoreWebView2
         CoreWebView2DownloadOperation operation = new(uri, response, DownloadPath(uri, response));
         CoreWebView2DownloadStartingEventArgs args = new(operation);
         DownloadStarting?.Invoke(this, args);
-        await args.Deferrals.WhenCompleted();
         if (args.Cancel || _closed)
         {
             response.Dispose();

@@ -15,13 +15,9 @@ public class CoreWebView2DownloadOperation
         Uri = uri;
         ResultFilePath = resultFilePath;
         TotalBytesToReceive = (ulong?)response.Content.Headers.ContentLength;
-        MimeType = response.Content.Headers.ContentType?.MediaType ?? "";
-        ContentDisposition = response.Content.Headers.ContentDisposition?.ToString() ?? "";
     }
 
     public string Uri { get; }
-    public string MimeType { get; }
-    public string ContentDisposition { get; }
     public string ResultFilePath { get; internal set; }
     public ulong? TotalBytesToReceive { get; }
     public long BytesReceived { get; private set; }

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Web.WebView2.Core.CoreWebView2Environment (the Edge WebView2 runtime exists
-// only on Windows). An environment owns the user data folder, one HTTP client with the profile's
-// cookies shared by its web views, and reports "browser process exit" once its last web view closes.
+// only on Windows). Creating one creates its user data folder; it holds the profile and one HTTP client
+// with the cookies its web views share, and reports "browser process exit" once its last web view closes.
 #nullable disable
 using System.Net;
 
@@ -11,10 +11,8 @@ public class CoreWebView2Environment
     private readonly SynchronizationContext _context = SynchronizationContext.Current;
     private int _liveViews;
 
-    private CoreWebView2Environment(string userDataFolder, CoreWebView2EnvironmentOptions options)
+    private CoreWebView2Environment()
     {
-        UserDataFolder = userDataFolder;
-        Profile = new CoreWebView2Profile(Path.Combine(userDataFolder, "EBWebView", "Default"));
         Http = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false, // each redirect is a navigation step of its own
@@ -22,7 +20,6 @@ public class CoreWebView2Environment
             CookieContainer = new CookieContainer(),
         });
         Http.DefaultRequestHeaders.UserAgent.ParseAdd($"Mozilla/5.0 WebView2StandIn/{BrowserVersion}");
-        if (!string.IsNullOrEmpty(options?.Language)) Http.DefaultRequestHeaders.AcceptLanguage.ParseAdd(options.Language);
     }
 
     private static string BrowserVersion => typeof(CoreWebView2Environment).Assembly.GetName().Version.ToString();
@@ -38,20 +35,17 @@ public class CoreWebView2Environment
         userDataFolder ??= Path.Combine(AppContext.BaseDirectory,
             Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "app") + ".WebView2");
         Directory.CreateDirectory(userDataFolder);
-        return Task.FromResult(new CoreWebView2Environment(Path.GetFullPath(userDataFolder), options));
+        return Task.FromResult(new CoreWebView2Environment());
     }
-
-    public string BrowserVersionString => GetAvailableBrowserVersionString();
-    public string UserDataFolder { get; }
 
     public event EventHandler<CoreWebView2BrowserProcessExitedEventArgs> BrowserProcessExited;
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream Content, int StatusCode,
         string ReasonPhrase, string Headers)
-        => new(Content, StatusCode, ReasonPhrase);
+        => new();
 
     internal HttpClient Http { get; }
-    internal CoreWebView2Profile Profile { get; }
+    internal CoreWebView2Profile Profile { get; } = new();
 
     internal void ViewOpened() => Interlocked.Increment(ref _liveViews);
 

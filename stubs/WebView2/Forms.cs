@@ -33,7 +33,7 @@ public class Control : Component
     /// <summary>Always zero: the stand-in creates no native window.</summary>
     public virtual IntPtr Handle => IntPtr.Zero;
 
-    protected virtual CreateParams CreateParams => new() { Caption = Text };
+    protected virtual CreateParams CreateParams => new();
 
     /// <summary>Reads the creation parameters as WinForms does; no window results.</summary>
     public void CreateControl() => _ = CreateParams;
@@ -41,8 +41,6 @@ public class Control : Component
     /// <summary>Key routing as in WinForms: unhandled command keys go up to the parent.</summary>
     protected virtual bool ProcessCmdKey(ref Message msg, Keys keyData)
         => _parent is not null && _parent.ProcessCmdKey(ref msg, keyData);
-
-    public IAsyncResult BeginInvoke(Action method) => BeginInvoke((Delegate)method);
 
     public IAsyncResult BeginInvoke(Delegate method)
     {
@@ -56,8 +54,6 @@ public class Control : Component
         else ThreadPool.QueueUserWorkItem(Run);
         return done.Task;
     }
-
-    public void Invoke(Action method) => Invoke((Delegate)method);
 
     public object? Invoke(Delegate method)
     {
@@ -78,14 +74,12 @@ public class Control : Component
         base.Dispose(disposing);
     }
 
-    public class ControlCollection : Collections.IEnumerable
+    public class ControlCollection
     {
         private readonly Control _owner;
         private readonly List<Control> _items = [];
 
         public ControlCollection(Control owner) => _owner = owner;
-
-        public int Count => _items.Count;
 
         /// <summary>Adding a control moves it out of its previous parent, as in WinForms.</summary>
         public virtual void Add(Control? value)
@@ -101,8 +95,6 @@ public class Control : Component
         {
             if (value is not null && _items.Remove(value)) value._parent = null;
         }
-
-        public Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
 
         internal Control[] Snapshot() => [.. _items];
     }
@@ -120,73 +112,30 @@ public class Form : Control
 
 public class CreateParams
 {
-    public string? Caption { get; set; }
     public int Style { get; set; }
     public IntPtr Parent { get; set; }
 }
 
+/// <summary>A window message; the stand-in has no message loop, so none carries data.</summary>
 public struct Message
 {
-    public IntPtr HWnd { get; set; }
-    public int Msg { get; set; }
-    public IntPtr WParam { get; set; }
-    public IntPtr LParam { get; set; }
-    public IntPtr Result { get; set; }
 }
 
 public enum DockStyle
 {
     None = 0,
-    Top = 1,
-    Bottom = 2,
-    Left = 3,
-    Right = 4,
     Fill = 5,
 }
 
 public enum FormBorderStyle
 {
     None = 0,
-    FixedSingle = 1,
-    Fixed3D = 2,
-    FixedDialog = 3,
     Sizable = 4,
-    FixedToolWindow = 5,
-    SizableToolWindow = 6,
 }
 
-/// <summary>Key codes and modifiers, with the values WinForms gives them.</summary>
+/// <summary>Key codes with modifiers; the stand-in has no keyboard, so it produces none.</summary>
 [Flags]
 public enum Keys
 {
-    KeyCode = 0xFFFF,
-    Modifiers = unchecked((int)0xFFFF0000),
     None = 0,
-    Back = 8,
-    Tab = 9,
-    Enter = 13,
-    Return = 13,
-    Escape = 27,
-    Space = 32,
-    PageUp = 33,
-    PageDown = 34,
-    End = 35,
-    Home = 36,
-    Left = 37,
-    Up = 38,
-    Right = 39,
-    Down = 40,
-    Delete = 46,
-    D0 = 48, D1 = 49, D2 = 50, D3 = 51, D4 = 52, D5 = 53, D6 = 54, D7 = 55, D8 = 56, D9 = 57,
-    A = 65, B = 66, C = 67, D = 68, E = 69, F = 70, G = 71, H = 72, I = 73, J = 74, K = 75, L = 76, M = 77,
-    N = 78, O = 79, P = 80, Q = 81, R = 82, S = 83, T = 84, U = 85, V = 86, W = 87, X = 88, Y = 89, Z = 90,
-    F1 = 112, F2 = 113, F3 = 114, F4 = 115, F5 = 116, F6 = 117, F7 = 118, F8 = 119, F9 = 120, F10 = 121,
-    F11 = 122, F12 = 123,
-    BrowserBack = 166,
-    BrowserForward = 167,
-    BrowserRefresh = 168,
-    BrowserHome = 172,
-    Shift = 0x10000,
-    Control = 0x20000,
-    Alt = 0x40000,
 }

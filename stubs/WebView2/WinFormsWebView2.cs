@@ -15,8 +15,6 @@ public class WebView2 : System.Windows.Forms.Control
     /// <summary>Null until EnsureCoreWebView2Async completes, as with the real control.</summary>
     public CoreWebView2 CoreWebView2 { get; private set; }
 
-    public event EventHandler<CoreWebView2InitializationCompletedEventArgs> CoreWebView2InitializationCompleted;
-
     /// <summary>Creates the CoreWebView2 once, on the given environment or a default one.</summary>
     public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
     {
@@ -33,18 +31,9 @@ public class WebView2 : System.Windows.Forms.Control
 
     private async Task InitializeAsync(CoreWebView2Environment environment)
     {
-        try
-        {
-            environment ??= await CoreWebView2Environment.CreateAsync();
-            ObjectDisposedException.ThrowIf(IsDisposed, this);
-        }
-        catch (Exception e)
-        {
-            CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(e));
-            throw;
-        }
+        environment ??= await CoreWebView2Environment.CreateAsync();
+        ObjectDisposedException.ThrowIf(IsDisposed, this);
         CoreWebView2 = new CoreWebView2(environment);
-        CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs());
         if (_pendingSource is not null) CoreWebView2.Navigate(_pendingSource.AbsoluteUri);
     }
 
