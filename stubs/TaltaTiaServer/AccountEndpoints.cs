@@ -29,18 +29,13 @@ public static class AccountEndpoints
     {
         var store = app.Services.GetRequiredService<Store>();
 
-        // Each handler runs under the store's lock with the signed-in caller.
-        void Authed(string method, string route, Func<HttpContext, Account, IResult> handler)
-            => app.MapMethods(route, [method], (HttpContext http) => { lock (store.Sync) return handler(http, store.Me(http)); });
-        void AuthedWith<T>(string method, string route, Func<T, Account, IResult> handler)
-            => app.MapMethods(route, [method], (HttpContext http, T body) => { lock (store.Sync) return handler(body, store.Me(http)); });
         // Other sessions end; the caller carries on with the pair answered.
         AccessTokenResponse Renew(Account a) { store.RevokeSessions(a.Id); return store.Issue(a); }
 
-        Authed("GET", AccountRoutes.Security, (_, a) => Results.Ok(new SecurityDto(a.Email, a.EmailConfirmed, a.TotpSecret is not null,
+        app.MapAuthed("GET", AccountRoutes.Security, (_, a) => Results.Ok(new SecurityDto(a.Email, a.EmailConfirmed, a.TotpSecret is not null,
             a.TotpSecret is null ? 0 : a.RecoveryCodes.Count, a.PendingEmail, DeleteBlocker(store, a))));
 
-        AuthedWith<ChangePasswordRequest>("POST", AccountRoutes.Password, (req, a) =>
+        app.MapAuthed<ChangePasswordRequest>("POST", AccountRoutes.Password, (_, a, req) =>
         {
             CheckPassword(a, req.CurrentPassword, "CurrentPassword");
             AuthEndpoints.CheckNewPassword(req.NewPassword);
@@ -48,7 +43,7 @@ public static class AccountEndpoints
             return Results.Ok(Renew(a));
         });
 
-        Authed("POST", AccountRoutes.SignOutOthers, (_, a) => Results.Ok(Renew(a)));
+        app.MapAuthed("POST", AccountRoutes.SignOutOthers, (_, a) => Results.Ok(Renew(a)));
 
         app.MapPost(AccountRoutes.ForgotPassword, (ForgotPasswordRequest req) =>
         {
@@ -82,7 +77,7 @@ public static class AccountEndpoints
             }
         });
 
-        Authed("POST", AccountRoutes.TwoFactorSetup, (_, a) =>
+        app.MapAuthed("POST", AccountRoutes.TwoFactorSetup, (_, a) =>
         {
             if (a.TotpSecret is not null) throw new ApiError(409, "Two-factor sign-in is already on.");
             a.PendingTotpSecret = Totp.NewSecret();
@@ -90,7 +85,7 @@ public static class AccountEndpoints
             return Results.Ok(new TwoFactorSetupDto(a.PendingTotpSecret, uri));
         });
 
-        AuthedWith<EnableTwoFactorRequest>("POST", AccountRoutes.TwoFactorEnable, (req, a) =>
+        app.MapAuthed<EnableTwoFactorRequest>("POST", AccountRoutes.TwoFactorEnable, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             if (a.PendingTotpSecret is null) throw new ApiError(409, "Start the two-factor setup first.");
@@ -102,7 +97,7 @@ public static class AccountEndpoints
             return Results.Ok(new TwoFactorEnabledDto([.. a.RecoveryCodes], Renew(a)));
         });
 
-        AuthedWith<PasswordConfirmRequest>("POST", AccountRoutes.TwoFactorDisable, (req, a) =>
+        app.MapAuthed<PasswordConfirmRequest>("POST", AccountRoutes.TwoFactorDisable, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             a.TotpSecret = null;
@@ -110,7 +105,7 @@ public static class AccountEndpoints
             return Results.Ok(Renew(a));
         });
 
-        AuthedWith<PasswordConfirmRequest>("POST", AccountRoutes.RecoveryCodes, (req, a) =>
+        app.MapAuthed<PasswordConfirmRequest>("POST", AccountRoutes.RecoveryCodes, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             if (a.TotpSecret is null) throw new ApiError(409, "Two-factor sign-in is off, so there are no recovery codes.");
@@ -118,7 +113,7 @@ public static class AccountEndpoints
             return Results.Ok(new RecoveryCodesDto([.. a.RecoveryCodes]));
         });
 
-        AuthedWith<ChangeEmailRequest>("POST", AccountRoutes.ChangeEmail, (req, a) =>
+        app.MapAuthed<ChangeEmailRequest>("POST", AccountRoutes.ChangeEmail, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             var email = (req.NewEmail ?? "").Trim();
@@ -131,7 +126,7 @@ public static class AccountEndpoints
             return Results.Ok(new EmailChangeStartedDto(email));
         });
 
-        AuthedWith<ConfirmEmailRequest>("POST", AccountRoutes.ConfirmEmail, (req, a) =>
+        app.MapAuthed<ConfirmEmailRequest>("POST", AccountRoutes.ConfirmEmail, (_, a, req) =>
         {
             if (a.PendingEmail is null) throw new ApiError(409, "No email change is waiting.");
             if (a.EmailCode is null || a.EmailCodeExpires <= store.Now || !SameCode(a.EmailCode, req.Code))
@@ -143,13 +138,13 @@ public static class AccountEndpoints
             return Results.Ok(Renew(a));
         });
 
-        Authed("POST", AccountRoutes.CancelEmail, (_, a) =>
+        app.MapAuthed("POST", AccountRoutes.CancelEmail, (_, a) =>
         {
             a.PendingEmail = a.EmailCode = null;
             return Results.NoContent();
         });
 
-        AuthedWith<DeleteAccountRequest>("POST", AccountRoutes.Delete, (req, a) =>
+        app.MapAuthed<DeleteAccountRequest>("POST", AccountRoutes.Delete, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             if (a.TotpSecret is not null)
@@ -166,7 +161,7 @@ public static class AccountEndpoints
             return Results.NoContent();
         });
 
-        AuthedWith<PasswordConfirmRequest>("POST", AccountRoutes.Export, (req, a) =>
+        app.MapAuthed<PasswordConfirmRequest>("POST", AccountRoutes.Export, (_, a, req) =>
         {
             CheckPassword(a, req.Password, "Password");
             var parts = new List<(string File, object Data)>
@@ -185,9 +180,9 @@ public static class AccountEndpoints
             return Results.File(buffer.ToArray(), "application/zip", "taltatia-data.zip");
         });
 
-        Authed("GET", "/api/me/profile", (_, a) => Results.Ok(Profile(a)));
+        app.MapAuthed("GET", "/api/me/profile", (_, a) => Results.Ok(Profile(a)));
 
-        AuthedWith<UpdateProfileRequest>("PUT", "/api/me/profile", (req, a) =>
+        app.MapAuthed<UpdateProfileRequest>("PUT", "/api/me/profile", (_, a, req) =>
         {
             var name = (req.DisplayName ?? "").Trim();
             if (name.Length == 0 || name.Length > MaxDisplayName)

@@ -108,3 +108,23 @@ public sealed partial class Store(string dataDir)
         if (!a.NameChosen) throw new ApiError(409, "Choose a display name first.");
     }
 }
+
+/// <summary>Routes whose handler runs under the store's lock with the signed-in caller (401 otherwise).</summary>
+public static class AuthedEndpoints
+{
+    public static RouteHandlerBuilder MapAuthed(this WebApplication app, string method, string pattern, Func<HttpContext, Account, IResult> handler)
+    {
+        var store = app.Services.GetRequiredService<Store>();
+        return app.MapMethods(pattern, [method], (HttpContext http) => { lock (store.Sync) return handler(http, store.Me(http)); });
+    }
+
+    /// <summary>The same with a JSON body of type T.</summary>
+    public static RouteHandlerBuilder MapAuthed<T>(this WebApplication app, string method, string pattern, Func<HttpContext, Account, T, IResult> handler)
+    {
+        var store = app.Services.GetRequiredService<Store>();
+        return app.MapMethods(pattern, [method], (HttpContext http, T body) => { lock (store.Sync) return handler(http, store.Me(http), body); });
+    }
+
+    /// <summary>A {name:guid} route value.</summary>
+    public static Guid Id(this HttpContext http, string name = "id") => Guid.Parse((string)http.GetRouteValue(name)!);
+}
