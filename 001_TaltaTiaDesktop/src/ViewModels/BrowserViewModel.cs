@@ -234,8 +234,10 @@ public sealed partial class BrowserTabViewModel : ObservableObject
     private readonly BrowserViewModel _owner;
 
     [ObservableProperty] private string title = "New Tab";
-    [ObservableProperty] private string url = "";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSecure))] private string url = "";
     [ObservableProperty] private bool isLoading;
+
+    public bool IsSecure => Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 
     public BrowserTabViewModel(IBrowserTab tab, BrowserViewModel owner)
     {
