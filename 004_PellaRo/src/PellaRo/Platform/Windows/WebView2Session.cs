@@ -178,7 +178,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
             catch { json = ""; }
             // The accepted message and its outputs are discarded; the only effect is on the
             // counters.
-            if (_messages.TryAccept(e.Source, json, out _, out _)) HostMessagesAccepted++;
+            if (_messages.TryAccept(e.Source, json, out string? _, out System.Text.Json.JsonElement _)) HostMessagesAccepted++;
             else HostMessagesRejected++;
         };
         // Device, location, clipboard, file, bulk-download and window-management requests are denied;
