@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Web.WebView2.Core.CoreWebView2 (the Edge WebView2 runtime exists only on
-// Windows). It loads http/https pages with HttpClient, keeps back/forward history, the source and the
+// Windows). It loads http/https pages with HttpClient (and local files), keeps back/forward history, the source and the
 // document title, raises the navigation events, hands non-page responses to DownloadStarting and
 // other URI schemes to LaunchingExternalUriScheme. It runs no JavaScript and draws nothing:
 // ExecuteScriptAsync answers only the page-text and selection scripts, from the loaded document.
@@ -124,7 +124,7 @@ public class CoreWebView2
         if (_closed) throw new InvalidOperationException("CoreWebView2 members cannot be accessed after the WebView2 control is disposed.");
     }
 
-    private static bool IsWebScheme(string uri) => new Uri(uri).Scheme is "http" or "https" or "about";
+    private static bool IsWebScheme(string uri) => new Uri(uri).Scheme is "http" or "https" or "about" or "file";
 
     /// <summary>
     /// One navigation: NavigationStarting (again for each redirect; a cancel stops the load), then
@@ -159,7 +159,7 @@ public class CoreWebView2
                     Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
                     return;
                 }
-                if (new Uri(uri).Scheme == "about") break;
+                if (new Uri(uri).Scheme is "about" or "file") break;
                 using HttpRequestMessage request = new(HttpMethod.Get, uri);
                 request.Headers.Accept.ParseAdd("text/html,application/xhtml+xml,*/*;q=0.8");
                 response = await Environment.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
@@ -168,7 +168,7 @@ public class CoreWebView2
                 uri = new Uri(new Uri(uri), response.Headers.Location).AbsoluteUri;
                 response.Dispose();
                 response = null;
-                if (hop == 20)
+                if (hop == 20 || new Uri(uri).Scheme is "about" or "file")
                 {
                     Fail(id, uri, historyIndex, CoreWebView2WebErrorStatus.RedirectFailed);
                     return;
@@ -187,7 +187,7 @@ public class CoreWebView2
             }
             else
             {
-                string html = entry.Html ?? (response is null ? "" : await response.Content.ReadAsStringAsync(cts.Token));
+                string html = entry.Html ?? (response is null ? LocalDocument(uri) : await ReadDocumentAsync(response, cts.Token));
                 cts.Token.ThrowIfCancellationRequested();
                 Commit(id, entry with { Uri = uri }, html, historyIndex, errorPage: false);
                 Complete(status < 400, CoreWebView2WebErrorStatus.Unknown);
@@ -201,7 +201,7 @@ public class CoreWebView2
             Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
             return;
         }
-        catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException)
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException or UnauthorizedAccessException)
         {
             response?.Dispose();
             Fail(id, uri, historyIndex, ErrorStatus(e));
@@ -214,12 +214,37 @@ public class CoreWebView2
         await DownloadAsync(uri, response);
     }
 
+    /// <summary>about: pages are blank; a file is read like a served one of its type.</summary>
+    private static string LocalDocument(string uri)
+    {
+        Uri target = new(uri);
+        if (!target.IsFile) return "";
+        string path = target.LocalPath;
+        return Path.GetExtension(path).ToLowerInvariant() switch
+        {
+            ".html" or ".htm" or ".xhtml" => File.ReadAllText(path),
+            ".txt" => "<pre>" + WebUtility.HtmlEncode(File.ReadAllText(path)) + "</pre>",
+            _ => File.Exists(path) ? "" : throw new FileNotFoundException(null, path),
+        };
+    }
+
+    /// <summary>HTML as served; other text as the runtime shows it, in a pre block; media has no page text.</summary>
+    private static async Task<string> ReadDocumentAsync(HttpResponseMessage response, CancellationToken ct)
+    {
+        string media = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant();
+        if (media is null or "text/html" or "application/xhtml+xml") return await response.Content.ReadAsStringAsync(ct);
+        if (media.StartsWith("text/", StringComparison.Ordinal))
+            return "<pre>" + WebUtility.HtmlEncode(await response.Content.ReadAsStringAsync(ct)) + "</pre>";
+        return "";
+    }
+
     private static CoreWebView2WebErrorStatus ErrorStatus(Exception e) => e switch
     {
         HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError } => CoreWebView2WebErrorStatus.HostNameNotResolved,
         HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError } => CoreWebView2WebErrorStatus.CannotConnect,
         HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } => CoreWebView2WebErrorStatus.CertificateIsInvalid,
         HttpRequestException { HttpRequestError: HttpRequestError.InvalidResponse } => CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse,
+        FileNotFoundException or DirectoryNotFoundException => CoreWebView2WebErrorStatus.Unknown,
         HttpRequestException or IOException => CoreWebView2WebErrorStatus.ConnectionReset,
         OperationCanceledException => CoreWebView2WebErrorStatus.Timeout, // HttpClient.Timeout elapsed
         _ => CoreWebView2WebErrorStatus.UnexpectedError,
@@ -252,7 +277,9 @@ public class CoreWebView2
         }
         ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs(errorPage));
         HistoryChanged?.Invoke(this, null);
-        string title = errorPage ? new Uri(entry.Uri).Host : Title(html) ?? Regex.Replace(entry.Uri, "^https?://", "");
+        Uri target = new(entry.Uri);
+        string title = (errorPage ? null : Title(html))
+            ?? (target.IsFile ? Path.GetFileName(target.LocalPath) : errorPage ? target.Host : Regex.Replace(entry.Uri, "^https?://", ""));
         if (title != DocumentTitle)
         {
             DocumentTitle = title;
@@ -269,14 +296,18 @@ public class CoreWebView2
     private void LaunchExternal(string uri)
         => LaunchingExternalUriScheme?.Invoke(this, new CoreWebView2LaunchingExternalUriSchemeEventArgs(uri));
 
-    /// <summary>A response that is no page: an attachment, or content other than HTML or plain text.</summary>
+    /// <summary>
+    /// A response that is no page: an attachment, or a type the runtime does not show itself (it
+    /// shows HTML, text, images, audio, video and PDF).
+    /// </summary>
     private static bool IsDownload(HttpResponseMessage response)
     {
         if (!response.IsSuccessStatusCode) return false;
         if (string.Equals(response.Content.Headers.ContentDisposition?.DispositionType, "attachment", StringComparison.OrdinalIgnoreCase))
             return true;
         string media = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant();
-        return media is not (null or "text/html" or "application/xhtml+xml" or "text/plain");
+        return media is not (null or "application/xhtml+xml" or "application/pdf")
+            && media.Split('/')[0] is not ("text" or "image" or "audio" or "video");
     }
 
     private async Task DownloadAsync(string uri, HttpResponseMessage response)
