@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.Web.WebView2.Core.CoreWebView2 (the Edge WebView2 runtime exists only on
-// Windows). It loads http/https pages with HttpClient (and local files), keeps back/forward history, the source and the
-// document title, raises the navigation events, hands non-page responses to DownloadStarting and
-// other URI schemes to LaunchingExternalUriScheme. It runs no JavaScript and draws nothing:
+// Windows). It loads http/https pages with HttpClient (and file: URIs from disk), keeps back/forward
+// history, the source and the document title, raises the navigation events, hands non-page responses
+// to DownloadStarting and other URI schemes to LaunchingExternalUriScheme. It runs no JavaScript and draws nothing:
 // ExecuteScriptAsync answers only the page-text and selection scripts, from the loaded document.
 #nullable disable
 using System.Net;
