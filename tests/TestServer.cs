@@ -25,7 +25,7 @@ public sealed class TestServer : IAsyncLifetime, IAsyncDisposable
 
     public async Task InitializeAsync()
     {
-        _app = ServerApp.Create([], "http://127.0.0.1:0", _dir);
+        _app = ServerApp.Create(["--Logging:LogLevel:Default=Warning"], "http://127.0.0.1:0", _dir);
         await _app.StartAsync();
         BaseUrl = new Uri(ServerApp.BaseUrl(_app) + "/");
     }
