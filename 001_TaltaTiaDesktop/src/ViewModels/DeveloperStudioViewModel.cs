@@ -45,10 +45,12 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
         // including the Clear and Add calls in ReloadGamesAsync.
         Games.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasNoGames));
         // When the session changes, the studio and game list no longer belong to the current
-        // account, so they are dropped and the sign-in-dependent flags are re-raised.
+        // account, so they are dropped, the next visit loads again, and the sign-in-dependent
+        // flags are re-raised.
         services.Api.SessionChanged += (_, _) =>
         {
             Studio = null;
+            Loaded = false;
             Games.Clear();
             OnPropertyChanged(nameof(IsSignedIn));
             OnPropertyChanged(nameof(NeedsStudio));
