@@ -150,7 +150,7 @@ public static class AccountEndpoints
             if (a.TotpSecret is not null)
             {
                 var code = req.Code?.Trim();
-                var isTotp = code is not null && AccountRules.NormalizeAuthenticatorCode(code).All(char.IsDigit);
+                var isTotp = code is not null && AccountRules.NormalizeAuthenticatorCode(code) is { Length: 6 } digits && digits.All(char.IsDigit);
                 if (code is null || !AuthEndpoints.CheckSecondFactor(store, a, isTotp ? code : null, isTotp ? null : code))
                     throw ApiError.Invalid("Code", "Enter a current code from your authenticator app, or a recovery code.");
             }
