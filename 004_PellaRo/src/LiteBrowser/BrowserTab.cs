@@ -88,8 +88,10 @@ public sealed partial class BrowserTab : IDisposable
                 _host.TabStatus(this, "");
                 _host.TabNavigated(this);
             }
-            // A cancelled navigation (a policy, Stop, or a newer navigation) is no load failure.
-            else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
+            // A cancelled navigation (a policy, Stop, or a newer navigation) is no load failure, nor is
+            // one that turned into a download, which the runtime ends as ConnectionAborted.
+            else if (e.WebErrorStatus is not (CoreWebView2WebErrorStatus.OperationCanceled
+                     or CoreWebView2WebErrorStatus.ConnectionAborted))
             {
                 _host.TabStatus(this, $"Couldn't load page ({e.WebErrorStatus}).");
             }
