@@ -1,7 +1,8 @@
 /*
  * STAND-IN: the TaltaTia store/account/social web API is not part of this project, so this small
  * ASP.NET Core server answers the routes the launcher's TaltaTiaApiClient calls, with state held
- * in memory (only the manifest signing key is kept on disk, under the data folder).
+ * in memory (the manifest signing key is kept on disk under the data folder, and uploaded build
+ * and media files there until the next start).
  * Start it with `dotnet run --project stubs/TaltaTiaServer` (http://localhost:5080); tests start it
  * in-process through ServerApp.Create on a loopback port.
  */
