@@ -1,9 +1,7 @@
 /*
- * Starts a game that belongs to another launcher when its card is played, handing the card's
- * identity to the launcher service.
+ * The card of a game that belongs to another launcher; its members, Play among them, stand with
+ * LibraryGameViewModel in LibraryGameViewModel.cs.
  */
-using Avalonia.Media;
-using CommunityToolkit.Mvvm.Input;
 
 namespace TaltaTia.Desktop.ViewModels;
 
