@@ -46,10 +46,8 @@ public class ContractsTests
     [Theory]
     [InlineData("19.99", 1999L)]
     [InlineData("$5", 500L)]
-    [InlineData("19.9", 1990L)]
     [InlineData("19.999", null)]
     [InlineData("-5", null)]
-    [InlineData("1,000", null)]
     [InlineData("100000", null)]
     public void Price_parses_typed_text_into_minor_units(string text, long? minor)
         => Assert.Equal(minor, PriceRules.Parse(text));

@@ -87,7 +87,7 @@ public class UpdatesTests : IDisposable
     [InlineData("0.5.12", true)]
     [InlineData("1.2.3.4", false)]
     [InlineData("+1.2.3", false)]
-    [InlineData("1.2", false)]
+    [InlineData("1.123456.0", false)]
     public void Version_text_is_three_plain_numbers(string text, bool ok)
         => Assert.Equal(ok, LauncherLayout.ParseVersion(text) is not null);
 }
