@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using TaltaTia.Contracts;
 using TaltaTia.Desktop;
+using TaltaTia.Desktop.Services;
 using TaltaTia.Desktop.ViewModels;
 using TaltaTia.Desktop.Views;
 using TaltaTia.Server;
@@ -91,6 +92,30 @@ public sealed class StoreTests : IAsyncLifetime
         await ((IAsyncRelayCommand)main.Store.Games.Single(c => c.Title == "BROKEN-ART").Open!).ExecuteAsync(null);
         Assert.Same(main.Store, main.CurrentPage);
         Assert.Equal("Couldn't open BROKEN-ART: A store file didn't match its published SHA-256.", main.Store.Message);
+    });
+
+    [Fact]
+    public Task A_showcase_folder_is_listed_first_and_featured() => AppHarness.Ui(async () =>
+    {
+        Publish("lantern-road");
+        var root = Path.Combine(_h.DataDir, "Showcase", "tide");
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "header.png"), StoreKit.Png(40));
+        File.WriteAllText(Path.Combine(root, "game.json"),
+            """{"title":"Tide","tagline":"Sail.","releaseNote":"Coming soon","header":"header.png","media":[{"file":"header.png"}]}""");
+        var s = _h.Services();
+        var main = _h.Main(new AppServices
+        {
+            Settings = s.Settings, Api = s.Api, BrowserEngine = s.BrowserEngine, BrowserStorage = s.BrowserStorage,
+            Installs = s.Installs, StorePages = s.StorePages, Showcase = ShowcaseCatalog.Load(Path.GetDirectoryName(root)!),
+        });
+        await main.Store.LoadAsync();
+        Assert.Equal(["Tide", "LANTERN-ROAD"], main.Store.Games.Select(c => c.Title));
+        Assert.Equal(("COMING SOON", true), (main.Store.Games[0].Badge, main.Store.Games[0].HasImage));
+
+        main.Store.OpenFeaturedCommand.Execute(null);
+        var page = Assert.IsType<GameDetailViewModel>(main.CurrentPage);
+        Assert.Equal(("Tide", true, true), (page.Title, page.HasNoAction, page.Media[0].Thumbnail is not null));
     });
 
     [Fact]
