@@ -171,6 +171,30 @@ public class CommunityTests
     });
 
     [Fact]
+    public Task TheStudioRemovesAndRestoresPostsAndThreads() => Run(async (ann, studio, _, _, gameId) =>
+    {
+        await PostThread(ann, gameId, "Boss fight");
+        ann.ReplyText = "Buy gold!";
+        await ann.ReplyAsync();
+        await studio.OpenThreadByIdAsync(ann.Thread!.Id, 1);
+        await studio.ToggleRemovePostAsync(studio.Posts[1]);
+        Assert.Equal("Restore", studio.Posts[1].ModerateText);
+        await ann.OpenThreadByIdAsync(ann.Thread.Id, 1);
+        Assert.Equal("Removed by a moderator.", ann.Posts[1].Text);
+        await studio.ToggleRemovePostAsync(studio.Posts[1]);
+        Assert.Equal("Remove", studio.Posts[1].ModerateText);
+
+        await studio.ToggleRemoveAsync();
+        Assert.Equal("Restore", studio.RemoveText);
+        await ann.OpenHubByIdAsync(gameId);
+        Assert.True(ann.NoThreads);
+        await studio.ToggleRemovePostAsync(studio.Posts[0]);   // the opening post restores the discussion
+        Assert.Equal("Remove discussion", studio.RemoveText);
+        await ann.OpenHubByIdAsync(gameId);
+        Assert.Equal("1 reply", Assert.Single(ann.Threads).RepliesText);
+    });
+
+    [Fact]
     public Task ABannedAuthorCannotPostUntilUnbanned() => Run(async (ann, studio, _, _, gameId) =>
     {
         await PostThread(ann, gameId, "Buy gold");
