@@ -13,23 +13,8 @@ namespace TaltaTia.Tests;
 
 /// <summary>The Store and a game's store page through MainViewModel and StoreViewModel as the app
 /// builds them, against the stand-in server holding published games.</summary>
-public sealed class StoreTests : IAsyncLifetime
+public sealed class StoreTests : ServerAppTest
 {
-    private TestServer _server = null!;
-    private AppHarness _h = null!;
-
-    public async Task InitializeAsync()
-    {
-        _server = await TestServer.StartAsync();
-        _h = new AppHarness(_server.BaseUrl);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _h.Dispose();
-        await _server.DisposeAsync();
-    }
-
     /// <summary>A published game with header art and two screenshots; <paramref name="tamper"/>
     /// stores other bytes under the header's published hash.</summary>
     private Game Publish(string slug, bool free = true, bool tamper = false)

@@ -8,23 +8,8 @@ namespace TaltaTia.Tests;
 
 /// <summary>Developer Studio through DeveloperStudioViewModel (and BuildPackager under it) as
 /// MainViewModel builds it, against the stand-in server.</summary>
-public sealed class StudioTests : IAsyncLifetime
+public sealed class StudioTests : ServerAppTest
 {
-    private TestServer _server = null!;
-    private AppHarness _h = null!;
-
-    public async Task InitializeAsync()
-    {
-        _server = await TestServer.StartAsync();
-        _h = new AppHarness(_server.BaseUrl);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _h.Dispose();
-        await _server.DisposeAsync();
-    }
-
     /// <summary>A developer signed in, studio registered, a draft game created and its page loaded.</summary>
     private async Task<(MainViewModel Main, DeveloperStudioViewModel Studio)> StudioWithGameAsync()
     {
