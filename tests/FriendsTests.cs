@@ -153,6 +153,7 @@ public class FriendsTests
         Assert.False(ann.HasChat);
         Assert.Empty(ann.Friends);
         Assert.Equal("Bob", Assert.Single(ann.Blocked).DisplayName);
+        Assert.StartsWith("Blocked Bob.", ann.Message);
         bob.AddCode = ann.FriendCode;
         await bob.AddFriendAsync();
         Assert.NotNull(bob.Message);
@@ -160,6 +161,7 @@ public class FriendsTests
 
         await ann.UnblockAsync(ann.Blocked[0]);
         Assert.False(ann.HasBlocked);
+        Assert.Equal("Unblocked Bob.", ann.Message);
         await bob.AddFriendAsync();
         Assert.True(bob.HasOutgoing, bob.Message);
     });

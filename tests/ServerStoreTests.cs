@@ -86,6 +86,9 @@ public sealed class ServerStoreTests : IAsyncLifetime
         var first = new Reports(p => { if (p.BytesSent >= BuildRules.UploadChunkSize) cts.Cancel(); });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             BuildPackager.UploadAndPublishAsync(dev, game.Id, "1.0", "SeaRaid.exe", build, first, cts.Token));
+        // The server holds all of the data file, but its hash check was cut off: the empty request finishes it.
+        var data = build.Files.Single(f => f.Path.EndsWith("level1.txt"));
+        await File.WriteAllTextAsync(Path.Combine(_server.DataDir, "blobs", data.Sha256 + ".part"), "waves");
 
         var second = new Reports(null);
         var published = await BuildPackager.UploadAndPublishAsync(dev, game.Id, "1.0", "SeaRaid.exe", build, second);
@@ -143,7 +146,7 @@ public sealed class ServerStoreTests : IAsyncLifetime
         Assert.Equal(OrderStatus.Pending, (await player.GetOrderAsync(order.Id)).Status);
         Assert.Empty(await player.GetLibraryAsync());
 
-        _server.Store.MarkPaid(order.Id);
+        _server.MarkPaid(order.Id);
         Assert.Equal(OrderStatus.Paid, (await player.GetOrdersAsync()).Single().Status);
         Assert.Equal(EntitlementSource.Purchased, Assert.Single(await player.GetLibraryAsync()).Source);
         var owned = await Assert.ThrowsAsync<ApiException>(() => player.StartCheckoutAsync(game.Id));

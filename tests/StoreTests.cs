@@ -139,7 +139,7 @@ public sealed class StoreTests : ServerAppTest
         Assert.Equal("Checkout cancelled. Nothing was charged.", bar.Note);
 
         await bar.RunCommand.ExecuteAsync(null);
-        _server.Store.MarkPaid(_server.Store.Orders.Values.Single(o => o.Status == OrderStatus.Pending).Id);
+        _server.MarkPaid(_server.Store.Orders.Values.Single(o => o.Status == OrderStatus.Pending).Id);
         await StoreKit.Until(() => bar.Label == "In your library");
         Assert.False(page.HitList!.IsVisible);
     });

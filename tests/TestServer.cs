@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using TaltaTia.Contracts;
 using TaltaTia.Server;
 
 namespace TaltaTia.Tests;
@@ -32,6 +33,20 @@ public sealed class TestServer : IAsyncLifetime, IAsyncDisposable
 
     /// <summary>An HttpClient pointed at the server, as the launcher builds one.</summary>
     public HttpClient Http() => new() { BaseAddress = BaseUrl };
+
+    /// <summary>Stands in for the payment provider's confirmation, which the stand-in server
+    /// lacks: marks a pending order paid and puts the game in the buyer's library.</summary>
+    public void MarkPaid(Guid orderId)
+    {
+        lock (Store.Sync)
+        {
+            var o = Store.Orders[orderId];
+            if (o.Status != OrderStatus.Pending) return;
+            o.Status = OrderStatus.Paid;
+            o.PaidUtc = Store.Now;
+            if (!Store.Owns(o.UserId, o.GameId)) Store.Grant(o.UserId, o.GameId, EntitlementSource.Purchased);
+        }
+    }
 
     public async Task DisposeAsync()
     {

@@ -107,7 +107,7 @@ public sealed partial class Store
         {
             if (!ContentRangeHeaderValue.TryParse(http.Request.Headers.ContentRange, out var range) || range.Unit != "bytes" || range.Length != size)
                 throw new ApiError(400, $"Send a Content-Range of bytes from-to/{size}.");
-            var start = range.From ?? 0;
+            var start = range.From ?? from;
             var count = range.HasRange ? range.To!.Value - start + 1 : 0;
             if (start != from) throw new ApiError(409, $"The server holds {from:N0} bytes of this file; resume from there.");
             if (count > BuildRules.MaxChunkSize) throw new ApiError(413, "Send at most 64 MB at a time.");

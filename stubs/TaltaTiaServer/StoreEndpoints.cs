@@ -2,7 +2,7 @@
  * STAND-IN server (see Program.cs). The player's side of the store: the library, claiming free
  * games, checkout and orders, the hit list and launch codes. Billing is a stand-in too: no payment
  * provider exists here, so an order it opens stays pending; its checkout page (served by this
- * server) can only cancel it, and only test code marks an order paid through MarkPaid.
+ * server) can only cancel it. Nothing here marks an order paid; only the tests' own code does.
  */
 using System.Net;
 using TaltaTia.Contracts;
@@ -51,20 +51,6 @@ public sealed partial class Store
     {
         var g = Games[o.GameId];
         return new(o.Id, g.Id, g.Title, g.Slug, o.AmountMinor, o.Currency, o.Status, o.CheckoutUrl, o.CreatedUtc, o.PaidUtc);
-    }
-
-    /// <summary>For tests only, standing in for the payment provider's confirmation: marks a
-    /// pending order paid and puts the game in the buyer's library. No route reaches this.</summary>
-    public void MarkPaid(Guid orderId)
-    {
-        lock (Sync)
-        {
-            var o = Orders[orderId];
-            if (o.Status != OrderStatus.Pending) return;
-            o.Status = OrderStatus.Paid;
-            o.PaidUtc = Now;
-            if (!Owns(o.UserId, o.GameId)) Grant(o.UserId, o.GameId, EntitlementSource.Purchased);
-        }
     }
 }
 

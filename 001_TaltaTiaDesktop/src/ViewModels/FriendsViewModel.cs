@@ -413,9 +413,10 @@ public sealed partial class FriendsViewModel : ViewModelBase
             // Closing the chat before the refresh means the blocked friend's conversation is gone
             // even if the refresh fails.
             CloseChat();
-            Message = $"Blocked {f.DisplayName}. They can't message you or send requests, and their posts are hidden from you.";
-            // Blocking ends any friendship, so reload to drop them from the list too.
+            // Blocking ends any friendship, so reload to drop them from the list too. The message
+            // comes after the reload, whose own Run clears it when it starts.
             await RefreshAsync();
+            Message = $"Blocked {f.DisplayName}. They can't message you or send requests, and their posts are hidden from you.";
         });
     }
 
@@ -423,8 +424,8 @@ public sealed partial class FriendsViewModel : ViewModelBase
     public Task UnblockAsync(BlockedPlayerDto b) => Run(async () =>
     {
         await _services.Api.UnblockAsync(b.UserId);
-        Message = $"Unblocked {b.DisplayName}.";
         await RefreshAsync();
+        Message = $"Unblocked {b.DisplayName}.";
     });
 
     partial void OnAppearOfflineChanged(bool value)
