@@ -169,10 +169,45 @@ public sealed class LibraryTests : IAsyncLifetime
         Row.KeepInstalledCommand.Execute(null);
         Assert.True(File.Exists(Installed("game.exe")));
         Row.AskUninstallCommand.Execute(null);
+        // This game's staging leftovers go; another game whose slug starts with "sea-raid-" keeps its own.
+        var staging = Path.Combine(_services.Installs.Root, ".staging");
+        var own = Directory.CreateDirectory(Path.Combine(staging, $"sea-raid-{Guid.NewGuid():N}")).FullName;
+        var other = Directory.CreateDirectory(Path.Combine(staging, $"sea-raid-deluxe-{Guid.NewGuid():N}")).FullName;
         Row.ConfirmUninstallCommand.Execute(null);
 
         Assert.False(Directory.Exists(Installed("")));
         Assert.Equal("Install", Row.PrimaryText);
+        Assert.Equal((false, true), (Directory.Exists(own), Directory.Exists(other)));
+    });
+
+    [Fact]
+    public Task A_job_that_fails_outright_ends_failed_and_a_new_one_can_start() => Ui(async () =>
+    {
+        var job = _main.Downloads.Enqueue(_game.Id, "Sea Raid", "Install", async (_, _) =>
+        {
+            await Task.Yield();
+            throw new HttpRequestException("The network is down.");
+        });
+        await job.Completion;
+
+        Assert.Equal((DownloadState.Failed, "The network is down."), (job.State, job.Error));
+        Assert.NotSame(job, _main.Downloads.Enqueue(_game.Id, "Sea Raid", "Install", (_, _) => Task.CompletedTask));
+    });
+
+    [Fact]
+    public Task A_reload_while_signed_out_keeps_a_running_repair_on_its_row() => Ui(async () =>
+    {
+        await RunAsync(() => Row.PrimaryCommand.Execute(null));
+        _services.Api.SignOut();
+        var running = new TaskCompletionSource();
+        var job = _main.Downloads.Enqueue(_game.Id, "Sea Raid", "Repair", (_, _) => running.Task);
+
+        await Library.LoadAsync();
+
+        Assert.Equal(("Installed on this PC", true), (Row.Source, Row.IsBusy));
+        Assert.Same(job, Row.Job);
+        running.SetResult();
+        await job.Completion;
     });
 
     [Fact]

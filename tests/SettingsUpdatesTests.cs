@@ -28,6 +28,20 @@ public class SettingsUpdatesTests
         await vm.DisposeAsync();
     });
 
+    [Fact]
+    public Task Saving_another_setting_keeps_the_environment_overrides_out_of_the_file() => AppHarness.Ui(async () =>
+    {
+        using var h = new AppHarness();
+        var vm = h.Main();
+        vm.Settings.BrowserHomeUrl = "https://start.example.test/";
+        vm.Settings.Save();
+
+        var saved = DesktopSettings.Load(DesktopSettings.FilePath, _ => null);
+        Assert.Equal((DesktopSettings.DefaultApiBaseUrl, new DesktopSettings().AiEndpoint, "https://start.example.test/"),
+            (saved.ApiBaseUrl, saved.AiEndpoint, saved.BrowserHomeUrl));
+        await vm.DisposeAsync();
+    });
+
     [Theory]
     [InlineData("ApiBaseUrl", "http://store.example.test/", "API address must start with https://")]
     [InlineData("AiEndpoint", "ftp://localhost/", "AI endpoint must be an http(s) address.")]

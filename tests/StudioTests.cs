@@ -52,6 +52,22 @@ public sealed class StudioTests : ServerAppTest
     });
 
     [Fact]
+    public Task Another_account_signing_in_sees_its_own_studio() => AppHarness.Ui(async () =>
+    {
+        var (main, s) = await StudioWithGameAsync();
+        var api = main.Services.Api;
+        api.SignOut();
+        await api.RegisterAsync("ann@example.test", "password123");
+        await api.LoginAsync("ann@example.test", "password123");
+        await api.RegisterDeveloperAsync("Ann Games", null);
+
+        await s.ActivateAsync();
+
+        Assert.Equal(("Ann Games", false), (s.StudioTitle, s.NeedsStudio));
+        Assert.Empty(s.Games);
+    });
+
+    [Fact]
     public Task Save_the_store_page_and_its_price_a_bad_price_refused() => AppHarness.Ui(async () =>
     {
         var (_, s) = await StudioWithGameAsync();

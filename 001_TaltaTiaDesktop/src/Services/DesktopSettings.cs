@@ -3,7 +3,8 @@
  * may be used. Load reads JSON from the file, or uses defaults when the file is missing, null or
  * malformed. It then records the file's path, applies environment overrides and runs
  * WithAllowedServer. That step swaps a disallowed address for the default and keeps the old one in
- * RefusedApiBaseUrl. Save writes back to the recorded path. The data and games folders come from
+ * RefusedApiBaseUrl. Save writes back to the recorded path, keeping the saved addresses that an
+ * override stands in for. The data and games folders come from
  * TALTATIA_DATA and TALTATIA_GAMES when those are set.
  */
 using System.IO;
@@ -161,6 +162,7 @@ public sealed class DesktopSettings
 		values.StoragePath = file;
 
 		// points the running launcher at a different server without rewriting what's saved — for demos and tests
+		var saved = (values.ApiBaseUrl, values.AiEndpoint);
 		if (environment("TALTATIA_API_URL") is { Length: > 0 } api)
 			values.ApiBaseUrl = api;
 
@@ -170,8 +172,19 @@ public sealed class DesktopSettings
 
 		// Runs after the overrides, so a TALTATIA_API_URL value that fails IsAllowedServer is
 		// refused the same way a saved one is.
-		return values.WithAllowedServer();
+		values.WithAllowedServer();
+		if (environment("TALTATIA_API_URL") is { Length: > 0 })
+			values._apiOverride = (saved.ApiBaseUrl, values.ApiBaseUrl);
+		if (environment("TALTATIA_AI_URL") is { Length: > 0 })
+			values._aiOverride = (saved.AiEndpoint, values.AiEndpoint);
+		return values;
 	}
+
+	/// <summary>
+	/// The saved address that an environment override stands in for, and the address in force
+	/// under it. While the address is still the one in force, Save writes the saved one back.
+	/// </summary>
+	private (string Saved, string InForce)? _apiOverride, _aiOverride;
 
 	public void Save()
 	{
@@ -180,6 +193,9 @@ public sealed class DesktopSettings
 		// Creates the launcher data folder on first save, so a fresh install can write without
 		// setup.
 		Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-		File.WriteAllText(file, JsonSerializer.Serialize(this, Json));
+		var values = (DesktopSettings)MemberwiseClone();
+		if (_apiOverride is { } api && ApiBaseUrl == api.InForce) values.ApiBaseUrl = api.Saved;
+		if (_aiOverride is { } ai && AiEndpoint == ai.InForce) values.AiEndpoint = ai.Saved;
+		File.WriteAllText(file, JsonSerializer.Serialize(values, Json));
 	}
 }

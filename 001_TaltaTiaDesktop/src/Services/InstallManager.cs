@@ -452,11 +452,12 @@ public sealed partial class InstallManager(string root)
             throw new IOException("Couldn't uninstall " + g.Title + ". Close the game and try again.", ex);
         }
         TryDelete(trash);
-        // Staging leftovers for this slug are removed too, so a later install doesn't resume from
-        // them.
-        foreach (var stale in Directory.Exists(Path.Combine(Root, ".staging"))
+        // Staging leftovers for this slug ("slug-buildid") are removed too, so a later install
+        // doesn't resume from them; another slug that starts with "slug-" keeps its own.
+        foreach (var stale in (Directory.Exists(Path.Combine(Root, ".staging"))
                      ? Directory.GetDirectories(Path.Combine(Root, ".staging"), g.Slug + "-*")
                      : Array.Empty<string>())
+                 .Where(d => Guid.TryParseExact(Path.GetFileName(d)[(g.Slug.Length + 1)..], "N", out _)))
             TryDelete(stale);
     }
 

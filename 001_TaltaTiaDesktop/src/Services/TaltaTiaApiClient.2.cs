@@ -118,7 +118,7 @@ public sealed class TaltaTiaApiClient : IBuildDownloader, ILauncherReleaseSource
             cts.CancelAfter(TimeSpan.FromSeconds(3));
             // Any non-2xx status, such as 503, reads as unhealthy, the same as a network failure
             // or a timeout.
-            var resp = await _http.GetAsync("/health/live", cts.Token);
+            using var resp = await _http.GetAsync("/health/live", cts.Token);
             return resp.IsSuccessStatusCode;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
@@ -1140,15 +1140,15 @@ public sealed class TaltaTiaApiClient : IBuildDownloader, ILauncherReleaseSource
             // Sent through Send, so a network failure or timeout throws ApiException out of here
             // with the token still in place.
             using var resp = await Send(t => _http.PostAsJsonAsync("/api/auth/refresh", new RefreshRequest(_token.RefreshToken), t), ct);
-            // Only an explicit refusal spends the session. Anything else (a server hiccup, a proxy error page, our own refresh timeout) leaves the token in place so a retry can still use it.
-            if ((int)resp.StatusCode is >= 400 and < 500)
+            // Only an explicit refusal spends the session. Anything else (a server hiccup, a proxy error page, our own refresh timeout, a 408 or 429 asking to come back later) leaves the token in place so a retry can still use it.
+            if ((int)resp.StatusCode is >= 400 and < 500 and not 408 and not 429)
             {
                 // SignOut clears the store and raises SessionChanged, so one refused refresh ends
                 // the session for every caller.
                 SignOut();
                 return false;
             }
-            // A 5xx throws here and leaves _token unchanged for a later attempt.
+            // A 5xx, 408 or 429 throws here and leaves _token unchanged for a later attempt.
             await EnsureOk(resp, ct);
             // A null body throws before _token changes.
             _token = await resp.Content.ReadFromJsonAsync<AccessTokenResponse>(ct) ?? throw new ApiException("The server sent no token.");

@@ -323,10 +323,10 @@ public sealed partial class DownloadsViewModel : ViewModelBase
             job.State = DownloadState.Cancelled;
             job.Detail = "Cancelled. Installing again resumes where it stopped.";
         }
-        catch (Exception ex) when (ex is ApiException or IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
-            // Exception types not listed here aren't caught. After the finally block runs, they
-            // fault Completion.
+            // Any other failure, such as a network request that fails outright, ends the job as
+            // failed, so it never stays Working and blocks a fresh request for the game.
             job.State = DownloadState.Failed;
             job.Error = ex.Message;
             job.Detail = ex.Message;

@@ -44,14 +44,15 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
         // HasNoGames is computed, so it needs a change notice whenever the collection changes,
         // including the Clear and Add calls in ReloadGamesAsync.
         Games.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasNoGames));
-        // When the session changes, the studio and game list no longer belong to the current
-        // account, so they are dropped, the next visit loads again, and the sign-in-dependent
-        // flags are re-raised.
+        // When the session changes, the studio, game list and selected game no longer belong to
+        // the current account, so they are dropped (clearing the selection empties its page and
+        // builds), the next visit loads again, and the sign-in-dependent flags are re-raised.
         services.Api.SessionChanged += (_, _) =>
         {
             Studio = null;
             Loaded = false;
             Games.Clear();
+            SelectedGame = null;
             OnPropertyChanged(nameof(IsSignedIn));
             OnPropertyChanged(nameof(NeedsStudio));
         };

@@ -539,7 +539,8 @@ public sealed partial class FriendsViewModel : ViewModelBase
         Outgoing.Clear();
         Blocked.Clear();
         Messages.Clear();
-        HasIncoming = HasOutgoing = HasBlocked = false;
+        GameInvites.Clear();
+        HasIncoming = HasOutgoing = HasBlocked = HasGameInvites = false;
         IsLoaded = false;
         FriendCode = "";
         NoticeText = null;

@@ -54,8 +54,8 @@ public sealed partial class HitListViewModel(AppServices services, Func<string, 
         OnPropertyChanged(nameof(IsEmpty));
         Message = null;
         // When signed out, rows are cleared and the load stops without an API call; IsLoading is
-        // never set on this path.
-        if (!services.Api.IsSignedIn) { Items.Clear(); Count = 0; return; }
+        // cleared here, as an older load that is still waiting no longer clears it.
+        if (!services.Api.IsSignedIn) { Items.Clear(); Count = 0; IsLoading = false; return; }
 
         IsLoading = true;
         try

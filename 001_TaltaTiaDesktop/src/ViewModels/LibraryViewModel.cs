@@ -109,6 +109,8 @@ public sealed partial class LibraryViewModel : ViewModelBase
                 owned is null ? "Installed on this PC" : "Not owned by this account",
                 owns: owned is null);
             row.Refresh(left, null);
+            // A repair or update still running for it stays on its row, as for the owned rows.
+            row.AttachJob(_downloads.ActiveFor(left.GameId));
             Games.Add(row);
         }
 

@@ -471,8 +471,9 @@ public sealed partial class SecurityViewModel : ViewModelBase
         var deleted = false;
         await Run(async () =>
         {
-            // The two-factor code is only sent when two-step is on.
-            await services.Api.DeleteAccountAsync(DeletePassword, IsOn ? DeleteCode : null);
+            // The two-factor code is only sent when two-step is on, as it already is while the new
+            // recovery codes are shown.
+            await services.Api.DeleteAccountAsync(DeletePassword, IsOn || IsShowingCodes ? DeleteCode : null);
             deleted = true;
         });
         // On failure the panel stays open with its fields intact.
