@@ -8,7 +8,7 @@ namespace TaltaTia.Tests;
 public class AiTests
 {
     /// <summary>Answers every request on a loopback port with the given status and body.</summary>
-    static (OllamaCompatibleProvider, HttpListener) Serve(int status, string body, TimeSpan? health = null)
+    static (OllamaCompatibleProvider, HttpListener) Serve(int status, string body, TimeSpan? health = null, TimeSpan? stall = null)
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -25,10 +25,13 @@ public class AiTests
                 ctx.Response.StatusCode = status;
                 var bytes = Encoding.UTF8.GetBytes(body);
                 await ctx.Response.OutputStream.WriteAsync(bytes);
+                // A slow server: what it has sent stays unfinished for a while.
+                if (stall is { } wait) await Task.Delay(wait);
                 ctx.Response.Close();
             }
         });
         var options = new AiProviderOptions { Endpoint = new Uri($"http://127.0.0.1:{port}"), HealthTimeout = health ?? TimeSpan.FromSeconds(3) };
+        if (stall is not null) options.RequestTimeout = TimeSpan.FromMilliseconds(500);
         return (new OllamaCompatibleProvider(new HttpClient(), options), http);
     }
 
@@ -80,6 +83,12 @@ public class AiTests
         {
             await foreach (var _ in cut.StreamChatAsync(new AiChatRequest([new(ChatRole.User, "x")]))) { }
         });
+        // The request timeout while the reply streams is the provider's failure, not a cancel.
+        var (slow, s4) = Serve(200, """{"message":{"content":"a"},"done":false}""" + "\n", stall: TimeSpan.FromSeconds(5));
+        using (s4) Assert.Equal("TaltaTia AI took too long to answer.", (await Assert.ThrowsAsync<AiProviderException>(async () =>
+        {
+            await foreach (var _ in slow.StreamChatAsync(new AiChatRequest([new(ChatRole.User, "x")]))) { }
+        })).Message);
         Assert.Throws<AiProviderException>(() => new OllamaCompatibleProvider(new HttpClient(),
             new AiProviderOptions { Endpoint = new Uri("http://example.com:11434") }));
     }

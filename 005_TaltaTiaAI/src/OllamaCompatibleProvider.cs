@@ -248,6 +248,10 @@ public sealed class OllamaCompatibleProvider : IAiProvider
         {
             throw new AiProviderException($"TaltaTia AI isn't reachable at {_options.Endpoint}: {e.Message}", e);
         }
+        catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
+        {
+            throw new AiProviderException("TaltaTia AI took too long to answer.", e);
+        }
 
         // Disposing the response here ends the connection when the caller stops enumerating early
         // or an exception is thrown.
@@ -256,12 +260,12 @@ public sealed class OllamaCompatibleProvider : IAiProvider
             if (!resp.IsSuccessStatusCode)
                 throw new AiProviderException(await ErrorTextAsync(resp, timeoutCts.Token));
 
-            await using var stream = await resp.Content.ReadAsStreamAsync(timeoutCts.Token);
+            await using var stream = await WithinTimeoutAsync(resp.Content.ReadAsStreamAsync(timeoutCts.Token), ct);
             using var reader = new StreamReader(stream, Encoding.UTF8);
 
             bool finished = false;
             // Each line of the reply is one JSON object. Blank lines between objects are skipped.
-            while (await reader.ReadLineAsync(timeoutCts.Token) is { } line)
+            while (await WithinTimeoutAsync(reader.ReadLineAsync(timeoutCts.Token).AsTask(), ct) is { } line)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
@@ -300,6 +304,19 @@ public sealed class OllamaCompatibleProvider : IAiProvider
             // which case the enumeration just ends.
             if (!finished && !ct.IsCancellationRequested)
                 throw new AiProviderException("The AI server closed the stream before the reply finished.");
+        }
+    }
+
+    /// <summary>
+    /// Awaits one read of a streamed reply. As in SendJsonAsync, only the request timeout becomes
+    /// AiProviderException; cancellation by the caller passes through unchanged.
+    /// </summary>
+    private static async Task<T> WithinTimeoutAsync<T>(Task<T> read, CancellationToken ct)
+    {
+        try { return await read; }
+        catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
+        {
+            throw new AiProviderException("TaltaTia AI took too long to answer.", e);
         }
     }
 }
