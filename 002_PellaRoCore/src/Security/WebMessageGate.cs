@@ -68,7 +68,7 @@ public sealed class WebMessageGate
             return false;
         }
 
-        if (json is null or { Length: 0 } || json.Length > MaxBytes)
+        if (json is null or { Length: 0 } || System.Text.Encoding.UTF8.GetByteCount(json) > MaxBytes)
         {
             return false;
         }
