@@ -145,9 +145,9 @@ public sealed class AppsEntry
 
     /// <summary>
     /// GetFullPath resolves a relative path against the current directory, and trimming makes
-    /// "C:\Games\TaltaTia\" equal "C:\Games\TaltaTia".
+    /// "C:\Games\TaltaTia\" equal "C:\Games\TaltaTia"; a drive root such as "D:\" keeps its separator.
     /// </summary>
-    static string Normalize(string path) => Path.GetFullPath(path).TrimEnd('\\', '/');
+    static string Normalize(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
     /// <summary>
     /// The empty check short-circuits before Normalize, so an empty stored location never matches
     /// any root.

@@ -313,10 +313,10 @@ public static class LauncherLayout
             throw new InvalidDataException($"{SetupFile} has no valid version.");
         string source = Path.Combine(setupDir, FolderName(setup.Version));
 
-        // Trailing separators are trimmed so that "D:\Games\" and "D:\Games" compare equal; the
-        // comparison ignores case, as Windows paths do.
-        string srcFull = Path.GetFullPath(setupDir).TrimEnd('\\', '/');
-        string rootFull = Path.GetFullPath(root).TrimEnd('\\', '/');
+        // A trailing separator is trimmed so that "D:\Games\" and "D:\Games" compare equal, while a
+        // drive root such as "D:\" keeps its own; the comparison ignores case, as Windows paths do.
+        string srcFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(setupDir));
+        string rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         // copying the setup into its own folder would read and write the same files
         if (string.Equals(srcFull, rootFull, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Setup is already running from the install folder.");
