@@ -242,15 +242,11 @@ public sealed class OllamaCompatibleProvider : IAiProvider
         try
         {
             // ResponseHeadersRead so we don't buffer the whole reply before yielding.
-            resp = await _http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            resp = await WithinTimeoutAsync(_http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token), ct);
         }
         catch (HttpRequestException e)
         {
             throw new AiProviderException($"TaltaTia AI isn't reachable at {_options.Endpoint}: {e.Message}", e);
-        }
-        catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
-        {
-            throw new AiProviderException("TaltaTia AI took too long to answer.", e);
         }
 
         // Disposing the response here ends the connection when the caller stops enumerating early
@@ -308,8 +304,8 @@ public sealed class OllamaCompatibleProvider : IAiProvider
     }
 
     /// <summary>
-    /// Awaits one read of a streamed reply. As in SendJsonAsync, only the request timeout becomes
-    /// AiProviderException; cancellation by the caller passes through unchanged.
+    /// Awaits the send or one read of a streamed reply. As in SendJsonAsync, only the request
+    /// timeout becomes AiProviderException; cancellation by the caller passes through unchanged.
     /// </summary>
     private static async Task<T> WithinTimeoutAsync<T>(Task<T> read, CancellationToken ct)
     {
