@@ -23,12 +23,12 @@ public interface ITabHost
     void TabDownload(BrowserTab tab, CoreWebView2DownloadOperation op);
 
     /// <summary>window.open / target=_blank from the tab: the host creates a real tab on the
-    /// same environment and returns it so its opener relationship survives (STRATEGY.md 5.6).</summary>
+    /// same environment and returns it so its opener relationship survives.</summary>
     Task<BrowserTab> TabPopupAsync(BrowserTab opener);
 
-    /// <summary>window.close() from the tab's page: the host closes the tab explicitly (D-031a).</summary>
+    /// <summary>window.close() from the tab's page: the host closes the tab explicitly.</summary>
     void TabCloseRequested(BrowserTab tab);
 
-    /// <summary>True when the host consumed the shortcut (app-level tab/location shortcuts, D-030).</summary>
+    /// <summary>True when the host consumed the shortcut (app-level tab/location shortcuts).</summary>
     bool TabShortcut(BrowserTab tab, System.Windows.Forms.Keys keyData);
 }

@@ -9,9 +9,9 @@ using Avalonia.Platform;
 namespace PellaRo.Platform.Windows;
 
 /// <summary>Hosts one <see cref="WebView2Tab"/>'s existing WinForms content inside the Avalonia
-/// tree by reparenting its HWND into a child host the native creation callback returns
-/// (PELLARO-001; VERSION_281_SCOPE.md issue 3). The single reparent seam: both the parking form
-/// and a presenting host use it, so visibility and ownership have one writer.</summary>
+/// tree by reparenting its HWND into a child host the native creation callback returns. The
+/// single reparent seam: both the parking form and a presenting host use it, so visibility and
+/// ownership have one writer.</summary>
 public sealed class PellaRoTabView : Avalonia.Controls.NativeControlHost
 {
     private readonly WebView2Session _session;
@@ -41,7 +41,7 @@ public sealed class PellaRoTabView : Avalonia.Controls.NativeControlHost
         // another host.
         _host.Controls.Add(view);
         view.Visible = true;
-        _tab.Inner.SetForeground(true); // D-037: the presented host is foreground
+        _tab.Inner.SetForeground(true); // the presented host is foreground
         return new PlatformHandle(_host.Handle, "HWND");
     }
 
@@ -50,9 +50,8 @@ public sealed class PellaRoTabView : Avalonia.Controls.NativeControlHost
         System.Windows.Forms.Panel view = _tab.Inner.View;
         try
         {
-            // Documented external move + recreate (D-036 module 2 recreation note): if a host is
-            // torn down while the WinForms Panel is no longer hosted by it (another host already
-            // holds it), only the host is disposed; otherwise the view goes back to the parking parent.
+            // If a host is torn down while the WinForms Panel is no longer hosted by it (another
+            // host already holds it), only the host is disposed; otherwise the view goes back to the parking parent.
             if (view.IsDisposed || !ReferenceEquals(view.Parent, _host))
             {
                 _host?.Dispose();

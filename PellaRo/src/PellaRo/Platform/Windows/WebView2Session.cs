@@ -19,8 +19,8 @@ using PellaRo.Core.Security;
 
 namespace PellaRo.Platform.Windows;
 
-/// <summary>Windows <see cref="IBrowserSession"/>, one per profile, wrapping <see cref="LiteBrowser.BrowserTab"/>.
-/// Connect 5: every native policy is bound (PELLARO-009).</summary>
+/// <summary>Windows <see cref="IBrowserSession"/>, one per profile, wrapping <see cref="LiteBrowser.BrowserTab"/>;
+/// every native policy is bound.</summary>
 public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBrowser.ITabHost
 {
     private readonly CoreWebView2Environment _env;
@@ -42,7 +42,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
     /// </summary>
     private bool _disposed;
 
-    // The policy counterparts the views left behind (PELLARO-009): the same gates the pins test.
+    // The navigation, download and page-message policies of PellaRo.Core.
     private readonly NavigationPolicy _navigation = new();
     private readonly DownloadPolicy _downloads = new();
     /// <summary>
@@ -50,15 +50,15 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
     /// below.
     /// </summary>
     private readonly WebMessageGate _messages = new(["https://home.pellaro/"], [], 64 * 1024);
-    /// <summary>The host-message gate counters, observable and testable (HONEST_STATUS.md §3).</summary>
+    /// <summary>The host-message gate counters, observable and testable.</summary>
     public int HostMessagesAccepted { get; private set; }
     public int HostMessagesRejected { get; private set; }
     /// <summary>
     /// Completed at most once; continuations run asynchronously, so a waiter such as DisposeAsync
     /// never resumes inside the environment's exit event handler.
     /// </summary>
-    private readonly System.Threading.Tasks.TaskCompletionSource _browserExited =
-        new(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource _browserExited =
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     internal WebView2Session(CoreWebView2Environment env, BrowserProfile profile, BrowserSessionOptions options)
     {
@@ -79,7 +79,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
         _env.BrowserProcessExited += (_, _) => _browserExited.TrySetResult();
     }
 
-    public PellaRo.Core.Profiles.BrowserProfile Profile { get; }
+    public BrowserProfile Profile { get; }
 
     public CoreWebView2Environment Environment => _env;
 
@@ -156,7 +156,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
                 NavigationBlocked?.Invoke(this, new NavigationBlockedEvent(tab.Id, e.Uri, verdict, reason));
             }
         };
-        // Scheme policy: external schemes (`mailto:` and friends) bypass NavigationStarting (DESIGN.md §7.4).
+        // Scheme policy: external schemes (`mailto:` and friends) bypass NavigationStarting.
         core.LaunchingExternalUriScheme += (_, e) =>
         {
             // Every external-scheme launch is cancelled; an Allow verdict is reported as Confirm,
@@ -169,7 +169,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
                 verdict == NavigationVerdict.Allow ? NavigationVerdict.Confirm : verdict,
                 reason));
         };
-        // Page messages go through the WebMessageGate: only the trusted origin's JSON is accepted (S-05).
+        // Page messages go through the WebMessageGate: only the trusted origin's JSON is accepted.
         core.WebMessageReceived += (_, e) =>
         {
             string json;
@@ -204,7 +204,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
         TabRemoved?.Invoke(this, real);
     }
 
-    /// <summary>Mints a fresh view adapter per call (D-036 module 2): a tab may be shown in more
+    /// <summary>Mints a fresh view adapter per call: a tab may be shown in more
     /// than one presenter, but only one host is visible/foreground at a time.</summary>
     public object CreateView(IBrowserTab tab)
     {
@@ -234,7 +234,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
 
     public event EventHandler<DownloadEvent>? DownloadChanged;
 
-    /// <summary>Every download passes the policy (DESIGN.md §7.6) before it proceeds: blocked ones
+    /// <summary>Every download passes the policy before it proceeds: blocked ones
     /// are cancelled, completed ones are reported with their SHA-256.</summary>
     void LiteBrowser.ITabHost.TabDownload(LiteBrowser.BrowserTab tab, CoreWebView2DownloadOperation op)
     {
@@ -257,7 +257,7 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
         {
             if (op.State == CoreWebView2DownloadState.Completed)
             {
-                // S-08: complete hash recording before success is reported.
+                // The hash is recorded before success is reported.
                 string? sha = null;
                 try { sha = await DownloadPolicy.Sha256Async(op.ResultFilePath); } catch { }
                 DownloadChanged?.Invoke(this, Snapshot("completed", sha));
@@ -275,8 +275,8 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
                 decision, state, op.BytesReceived, (long?)op.TotalBytesToReceive, sha);
     }
 
-    /// <summary>Window.open / target=_blank: a real new tab of the same session (D-031d), sharing
-    /// the environment, so an SSO popup's <c>opener</c> still works (STRATEGY.md 5.6).</summary>
+    /// <summary>Window.open / target=_blank: a real new tab of the same session, sharing
+    /// the environment, so an SSO popup's <c>opener</c> still works.</summary>
     public event EventHandler<PopupEvent>? PopupOpened;
 
     /// <summary>
@@ -320,34 +320,34 @@ public sealed class WebView2Session : IBrowserSession, IAsyncDisposable, LiteBro
         _ = await Task.WhenAny(_browserExited.Task, Task.Delay(TimeSpan.FromSeconds(10)));
         // The wipe runs on the thread pool after the process wait, and only for private profiles.
         if (Profile.IsPrivate)
-            await Task.Run(Profile.TryDeletePrivateData); // PELLARO-010: best-effort private-profile wipe
+            await Task.Run(Profile.TryDeletePrivateData); // best-effort private-profile wipe
     }
 
     /// <summary>Signaled when the shared WebView2 browser process exits -- the last tab closed
-    /// (D-031a: teardown is deferred until all tabs close). Tests wait on this.</summary>
+    /// (teardown is deferred until all tabs close). Tests wait on this.</summary>
     internal Task BrowserExited => _browserExited.Task;
 
     /// <summary>The profile's search template, for tab input normalization.</summary>
-    internal string Search => _options.SearchTemplate;
+    internal string SearchTemplate => _options.SearchTemplate;
 
     /// <summary>The profile's home URL, for Home actions.</summary>
-    internal string Home => _options.HomeUrl;
+    internal string HomeUrl => _options.HomeUrl;
 
-    /// <summary>The profile's navigation policy (omnibox, popups, externals), S-12.</summary>
-    internal PellaRo.Core.Navigation.NavigationPolicy Navigation => _navigation;
+    /// <summary>The profile's navigation policy (omnibox, popups, externals).</summary>
+    internal NavigationPolicy Navigation => _navigation;
 
     /// <summary>
     /// Lets WebView2Tab.Navigate raise the session's event, since only the declaring class can
     /// invoke it.
     /// </summary>
-    internal void RaiseBlocked(PellaRo.Core.NavigationBlockedEvent e)
+    internal void RaiseBlocked(NavigationBlockedEvent e)
         => NavigationBlocked?.Invoke(this, e);
 
     /// <summary>Reports a navigation or external launch the policy stopped.</summary>
-    public event EventHandler<PellaRo.Core.NavigationBlockedEvent>? NavigationBlocked;
+    public event EventHandler<NavigationBlockedEvent>? NavigationBlocked;
 }
 
-/// <summary>One WebView2 tab presented as an <see cref="IBrowserTab"/> (session model module 1).</summary>
+/// <summary>One WebView2 tab presented as an <see cref="IBrowserTab"/>.</summary>
 public sealed class WebView2Tab : IBrowserTab
 {
     /// <summary>
@@ -376,10 +376,10 @@ public sealed class WebView2Tab : IBrowserTab
     /// True only once the WebView and its core exist.
     /// </summary>
     public bool IsInitialized => Inner.WebView?.CoreWebView2 is not null;
-    public Microsoft.Web.WebView2.Core.CoreWebView2? Core => Inner.WebView?.CoreWebView2;
+    public CoreWebView2? Core => Inner.WebView?.CoreWebView2;
 
     public event EventHandler? Changed;
-    public event EventHandler<PellaRo.Core.NavigationResult>? NavigationCompleted;
+    public event EventHandler<NavigationResult>? NavigationCompleted;
 
     /// <summary>
     /// Normalizes the input with the session's search template, then applies the same check as
@@ -387,14 +387,14 @@ public sealed class WebView2Tab : IBrowserTab
     /// </summary>
     public void Navigate(string input)
     {
-        string normalized = LiteBrowser.BrowserTab.NormalizeInput(input, _session.Search);
+        string normalized = LiteBrowser.BrowserTab.NormalizeInput(input, _session.SearchTemplate);
         (NavigationVerdict verdict, string reason) = _session.Navigation.Evaluate(normalized);
         if (verdict != NavigationVerdict.Allow && !_session.Navigation.IsInternal(normalized))
         {
-            _session.RaiseBlocked(new PellaRo.Core.NavigationBlockedEvent(Id, normalized, verdict, reason));
+            _session.RaiseBlocked(new NavigationBlockedEvent(Id, normalized, verdict, reason));
             return;
         }
-        Inner.Navigate(normalized, _session.Search);
+        Inner.Navigate(normalized, _session.SearchTemplate);
     }
     public void GoBack() => Inner.GoBack();
     public void GoForward() => Inner.GoForward();
@@ -403,13 +403,13 @@ public sealed class WebView2Tab : IBrowserTab
     /// <summary>
     /// Home navigation also passes the navigation policy.
     /// </summary>
-    public void GoHome() => Navigate(_session.Home);
+    public void GoHome() => Navigate(_session.HomeUrl);
 
     internal void RaiseChanged() => Changed?.Invoke(this, EventArgs.Empty);
     internal void SetStatus(string message)
     {
         // Load failures (e.g. TLS errors) surface through the status line; report them as a
-        // failed navigation so shells can paint the fallback page promptly (D-031e).
+        // failed navigation so shells can paint the fallback page promptly.
         Status = message;
         // An ordinal prefix match; such a status raises a failed NavigationCompleted first, then
         // Changed.
@@ -422,5 +422,5 @@ public sealed class WebView2Tab : IBrowserTab
     /// Reports the tab's URL as it is when the call is made.
     /// </summary>
     internal void RaiseNavigated(bool ok, string? error)
-        => NavigationCompleted?.Invoke(this, new PellaRo.Core.NavigationResult(Url, ok, error));
+        => NavigationCompleted?.Invoke(this, new NavigationResult(Url, ok, error));
 }
