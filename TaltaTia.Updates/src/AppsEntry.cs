@@ -57,13 +57,13 @@ public sealed class AppsEntry
         using var key = Registry.CurrentUser.OpenSubKey(KeyPath);
         if (key is null) return null;
         // A missing or non-string value becomes "", so no Entry field is ever null.
-        string S(string name) => key.GetValue(name) as string ?? "";
+        string Text(string name) => key.GetValue(name) as string ?? "";
         // EstimatedSize is only accepted when it comes back as an int, as a DWORD does; any other
         // kind reads as 0.
         return new Entry(
-            S("DisplayName"), S("DisplayVersion"), S("InstallLocation"),
-            S("UninstallString"), S("QuietUninstallString"), S("DisplayIcon"),
-            key.GetValue("EstimatedSize") is int kb ? kb : 0, S("InstallDate"));
+            Text("DisplayName"), Text("DisplayVersion"), Text("InstallLocation"),
+            Text("UninstallString"), Text("QuietUninstallString"), Text("DisplayIcon"),
+            key.GetValue("EstimatedSize") is int kb ? kb : 0, Text("InstallDate"));
     }
 
     /// <summary>Register (or repair) the entry for an install at <paramref name="root"/>.</summary>

@@ -1,5 +1,5 @@
 /*
- * Keeps an install root that holds one folder per game version plus the bootstrap files at the
+ * Keeps an install root that holds one folder per launcher version plus the bootstrap files at the
  * root. InstallAsync copies a version into a .partial folder and checks each file's size and
  * SHA-256 against setup.json. It then renames the folder into place and writes the ready marker,
  * so IsReady never accepts a half-copied version. At launch, ChooseForLaunch walks ReadyVersions
@@ -26,7 +26,7 @@ public static class LauncherLayout
     /// <summary>The stub at the install root.</summary>
     public const string StubName = "TaltaTia.exe";
 
-    /// <summary>The game inside a version folder, and the only name the stub runs.</summary>
+    /// <summary>The app inside a version folder, and the only name the stub runs.</summary>
     public const string AppExecutable = "TaltaTia.exe";
 
     /// <summary>Version folders are named app-major.minor.build.</summary>
@@ -40,7 +40,7 @@ public static class LauncherLayout
     /// last, after every file in the folder has been copied and checked.</summary>
     public const string ReadyMarker = ".ready";
 
-    /// <summary>The game was started from this version. From then on it's trusted even if it
+    /// <summary>The app was started from this version. From then on it's trusted even if it
     /// later crashes.</summary>
     public const string StartedMarker = ".started";
 
@@ -128,7 +128,7 @@ public static class LauncherLayout
 
     /// <summary>
     /// All three conditions must hold: the bad marker overrides the ready marker, and a folder
-    /// without the game executable is never ready.
+    /// without the app executable is never ready.
     /// </summary>
     public static bool IsReady(string dir) => File.Exists(Path.Combine(dir, ReadyMarker))
         && !File.Exists(Path.Combine(dir, BadMarker))
@@ -150,7 +150,7 @@ public static class LauncherLayout
             .ToList();
     }
 
-    /// <summary>The version to hand the game to, marking versions as bad along the way if they
+    /// <summary>The version for the stub to launch, marking versions as bad along the way if they
     /// keep not starting. Null when nothing usable exists.</summary>
     public static string? ChooseForLaunch(string root)
     {
@@ -297,7 +297,7 @@ public static class LauncherLayout
         || relativePath == StartedMarker || relativePath == AttemptsFile
         || relativePath == BadMarker || relativePath == ReleaseFile;
 
-    /// <summary>Installs from the setup EXE's folder: copies the game version the setup carries
+    /// <summary>Installs from the setup EXE's folder: copies the app version the setup carries
     /// into its own folder and checks it file by file, copies the bootstrap files to the root
     /// and records their list, and returns the version folder.</summary>
     public static async Task<string> InstallAsync(string setupDir, string root, CancellationToken ct = default)
@@ -396,9 +396,9 @@ public static class LauncherLayout
                 Directory.Delete(dir, recursive: true);
         // Recorded paths are resolved with Inside, which throws for a path outside the root. Only
         // files that still exist are returned, and this method deletes none of them.
-        var done = info.Files.Select(f => Inside(root, f)).Where(File.Exists).ToList();
-        done.Add(Path.Combine(root, InstallFile));
-        return done;
+        var owned = info.Files.Select(f => Inside(root, f)).Where(File.Exists).ToList();
+        owned.Add(Path.Combine(root, InstallFile));
+        return owned;
     }
 
     /// <summary>Replaces the install's bootstrap files from a version folder that arrived
@@ -407,13 +407,13 @@ public static class LauncherLayout
     /// relative paths that were replaced.</summary>
     public static IReadOnlyList<string> RefreshBootstrap(string root, string appDir)
     {
-        var resolved = new List<string>();
+        var replaced = new List<string>();
         string bootstrapDir = Path.Combine(appDir, BootstrapFolder);
         string installFile = Path.Combine(root, InstallFile);
-        // Without a bootstrap folder holding the game executable, or without install.json, nothing
+        // Without a bootstrap folder holding the app executable, or without install.json, nothing
         // is copied and install.json is not rewritten.
         if (!Directory.Exists(bootstrapDir) || !File.Exists(Path.Combine(bootstrapDir, AppExecutable)) || !File.Exists(installFile))
-            return resolved;
+            return replaced;
         var info = JsonSerializer.Deserialize<InstallInfo>(File.ReadAllText(installFile)) ?? new InstallInfo([]);
         var files = new List<string>(info.Files);
         var staged = new List<(string New, string Dest, string Relative)>();
@@ -440,7 +440,7 @@ public static class LauncherLayout
             foreach (var (tmp, dest, rel) in staged)
             {
                 File.Move(tmp, dest, overwrite: true);
-                resolved.Add(rel);
+                replaced.Add(rel);
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -458,7 +458,7 @@ public static class LauncherLayout
         // in which install.json is rewritten.
         if (files.Count != info.Files.Count)
             TryWrite(installFile, JsonSerializer.Serialize(new InstallInfo(files)));
-        return resolved;
+        return replaced;
     }
 
     private static bool SameContent(string a, string b)
