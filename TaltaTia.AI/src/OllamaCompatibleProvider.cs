@@ -38,7 +38,7 @@ public sealed class OllamaCompatibleProvider : IAiProvider
 
     public AiProviderInfo Info { get; }
 
-    private Uri U(string path) => new(_options.Endpoint, path);
+    private Uri Url(string path) => new(_options.Endpoint, path);
 
     public async Task<AiHealth> CheckHealthAsync(CancellationToken ct = default)
     {
@@ -49,7 +49,7 @@ public sealed class OllamaCompatibleProvider : IAiProvider
 
         try
         {
-            using var resp = await _http.GetAsync(U("/api/version"), cts.Token);
+            using var resp = await _http.GetAsync(Url("/api/version"), cts.Token);
             // A server that answers with a non-success status is reachable, so this reports Error
             // rather than Unreachable.
             if (!resp.IsSuccessStatusCode)
@@ -156,7 +156,7 @@ public sealed class OllamaCompatibleProvider : IAiProvider
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(_options.RequestTimeout);
 
-        using var msg = new HttpRequestMessage(method, U(path));
+        using var msg = new HttpRequestMessage(method, Url(path));
         // GET calls pass a null body, so no content or content type is attached.
         if (body is not null) msg.Content = JsonContent(body);
 
@@ -231,7 +231,7 @@ public sealed class OllamaCompatibleProvider : IAiProvider
         // streamed reply, not only the wait for headers.
         timeoutCts.CancelAfter(_options.RequestTimeout);
 
-        using var msg = new HttpRequestMessage(HttpMethod.Post, U("/api/chat"))
+        using var msg = new HttpRequestMessage(HttpMethod.Post, Url("/api/chat"))
         {
             Content = JsonContent(BuildChatBody(request, stream: true))
         };
