@@ -51,10 +51,10 @@ public static class DataExportFile
 		if (OperatingSystem.IsWindows())
 		{
 			var downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
-			var found = SHGetKnownFolderPath(ref downloads, 0, 0, out var ptr);
+			var hr = SHGetKnownFolderPath(ref downloads, 0, 0, out var ptr);
 			// Success needs both a zero result and a non-zero pointer; the shell-allocated string
 			// is freed in the finally whether or not it is used.
-			if (found == 0 && ptr != 0)
+			if (hr == 0 && ptr != 0)
 				try
 				{
 					var path = Marshal.PtrToStringUni(ptr);

@@ -174,8 +174,8 @@ public static partial class ExternalLibraries
     /// Gives the string value of property p, or null when p is missing or has another JSON kind,
     /// such as a number.
     /// </summary>
-    private static string? StringProperty(string p, ref JsonElement a) =>
-        a.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    private static string? StringProperty(string p, ref JsonElement element) =>
+        element.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     // A forgiving parser for Valve's own .acf/.vdf format: only what real manifests use
     // (quoted strings, nested braces, // comments) — not a complete VDF implementation.
@@ -347,7 +347,7 @@ public sealed class LocalExternalLibraryScanner : IExternalLibraryScanner
         using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\GOG.com\Games");
         if (root == null)
             return null;
-        var e = new List<ExternalLibraries.GogEntry>();
+        var entries = new List<ExternalLibraries.GogEntry>();
         foreach (var id in root.GetSubKeyNames())
         {
             using var key = root.OpenSubKey(id);
@@ -355,9 +355,9 @@ public sealed class LocalExternalLibraryScanner : IExternalLibraryScanner
                 continue; // a game key vanished mid-enumeration — skip the entry, not the whole scan
             // A value that is missing or not a string becomes null, which makes ScanGog drop the
             // entry, except for dependsOn, where null is the accepted case.
-            e.Add(new ExternalLibraries.GogEntry(id, key.GetValue("gameName") as string, key.GetValue("path") as string, key.GetValue("exe") as string, key.GetValue("dependsOn") as string));
+            entries.Add(new ExternalLibraries.GogEntry(id, key.GetValue("gameName") as string, key.GetValue("path") as string, key.GetValue("exe") as string, key.GetValue("dependsOn") as string));
         }
-        return e;
+        return entries;
     }
 
     // Steam and Epic start the store's own link through the shell; GOG starts its checked exe

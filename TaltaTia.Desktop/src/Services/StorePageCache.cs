@@ -20,12 +20,11 @@ public sealed class StorePageCache(TaltaTiaApiClient api, string root)
     {
         if (!detail.IsPublished && !allowUnpublished)
             throw new ApiException(detail.Title + " isn't in the store yet.");
-        var preview = allowUnpublished;
         string? header = null;
         var media = new List<ShowcaseMedia>();
         foreach (var m in detail.Media ?? [])
         {
-            var file = Path.GetFileName(await FetchCoreAsync(detail.Id, detail.Slug, m.Id, m.Sha256, preview));
+            var file = Path.GetFileName(await FetchCoreAsync(detail.Id, detail.Slug, m.Id, m.Sha256, allowUnpublished));
             if (m.Kind == MediaRules.Header) header ??= file;
             else media.Add(new ShowcaseMedia(file, MediaRules.KindIsVideo(m.Kind), string.IsNullOrEmpty(m.Caption) ? null : m.Caption));
         }

@@ -653,7 +653,7 @@ public sealed class TaltaTiaApiClient : IBuildDownloader, ILauncherReleaseSource
         await using (var file = File.OpenRead(filePath))
         {
             // Sixteen bytes are what MediaRules.Sniff gets to look at.
-            var head = new byte[16];
+            var head = new byte[MediaRules.SniffLength];
             // With throwOnEndOfStream false a file shorter than 16 bytes is not an error; read
             // holds the count actually read, and only that much is sniffed.
             var read = await file.ReadAtLeastAsync(head, head.Length, throwOnEndOfStream: false, cancellationToken: ct);
