@@ -305,7 +305,7 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
     /// <summary>
     /// The currency choices come straight from PriceRules.Currencies.
     /// </summary>
-    public IReadOnlyList<string> Currencies { get; } = TaltaTia.Contracts.PriceRules.Currencies;
+    public IReadOnlyList<string> Currencies { get; } = PriceRules.Currencies;
 
     [ObservableProperty] public partial string? PageMessage { get; set; }
     [ObservableProperty] public partial string? MediaStatus { get; set; }
@@ -392,12 +392,12 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
         long priceMinor = 0;
         if (!PageIsFree && PagePrice.Trim().Length > 0)
         {
-            var price = TaltaTia.Contracts.PriceRules.Parse(PagePrice);
+            var price = PriceRules.Parse(PagePrice);
             // The parsed value must fall between 99 and 99999. Those bounds are also formatted
             // into the message, so the hint matches the limits checked here.
-            if (price is null or < 99 or > 99999)
+            if (price is null or < PriceRules.MinPriceMinor or > PriceRules.MaxPriceMinor)
             {
-                PageMessage = $"Enter a price from {TaltaTia.Contracts.PriceRules.Format(99, PageCurrency)} to {TaltaTia.Contracts.PriceRules.Format(99999, PageCurrency)}, like 19.99.";
+                PageMessage = $"Enter a price from {PriceRules.Format(PriceRules.MinPriceMinor, PageCurrency)} to {PriceRules.Format(PriceRules.MaxPriceMinor, PageCurrency)}, like 19.99.";
                 // Returns before any server call, so an invalid price means nothing is saved, not
                 // even the text fields.
                 return;
@@ -422,7 +422,7 @@ public sealed partial class DeveloperStudioViewModel : ViewModelBase
             if (PageIsFree || priceMinor > 0)
             {
                 page = await _services.Api.UpdatePriceAsync(sel.Dto.Id, new UpdatePriceRequest(PageIsFree, priceMinor, PageCurrency));
-                priceNote = PageIsFree ? " It's free now." : " Price: " + TaltaTia.Contracts.PriceRules.Format(page.PriceMinor, page.Currency) + ".";
+                priceNote = PageIsFree ? " It's free now." : " Price: " + PriceRules.Format(page.PriceMinor, page.Currency) + ".";
             }
             else priceNote = " Set a price to put it on sale.";
         // The form is refilled from the server's final reply, so the user sees the values that

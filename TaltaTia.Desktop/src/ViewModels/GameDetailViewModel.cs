@@ -59,7 +59,7 @@ public sealed partial class GameDetailViewModel : ViewModelBase
             // "Not for sale yet"; only a positive minor-unit amount is formatted with its
             // currency.
             facts.Add(new GameFact("Price", catalog.IsFree ? "Free" : catalog.PriceMinor > 0
-                ? TaltaTia.Contracts.PriceRules.Format(catalog.PriceMinor, catalog.Currency)
+                ? PriceRules.Format(catalog.PriceMinor, catalog.Currency)
                 : "Not for sale yet"));
         }
         facts.Add(new GameFact("Platform", "Windows"));

@@ -41,7 +41,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
         // An unknown saved channel falls back to stable, so the picker always holds a value from
         // Channels.
         Channel = LauncherReleases.IsChannel(services.Settings.UpdateChannel)
-            ? services.Settings.UpdateChannel : "stable";
+            ? services.Settings.UpdateChannel : LauncherReleases.Stable;
         AutoUpdateLauncher = services.Settings.AutoUpdateLauncher;
         AutoUpdateGames = services.Settings.AutoUpdateGames;
 
