@@ -51,7 +51,7 @@ public sealed partial class GameCardViewModel : ObservableObject
     public string Initials { get; }
 
     /// <summary>
-    /// "TaltaTia Saga" gives "BT"; an all-space title gives ""; RemoveEmptyEntries guarantees
+    /// "TaltaTia Saga" gives "TS"; an all-space title gives ""; RemoveEmptyEntries guarantees
     /// w[0] exists.
     /// </summary>
     public static string InitialsOf(string title) =>

@@ -10,7 +10,6 @@ namespace TaltaTia.Desktop.ViewModels;
 
 public sealed record NavItem(string Section, string Title, Avalonia.Media.Geometry Icon, ViewModelBase Page)
 {
-    /// <summary>Items that open a full-screen peer surface over the titlebar chrome (the sign-in window, the game shell) render no
-    /// section header or active-route state — it would contradict the view they replace.</summary>
+    /// <summary>True on the first entry of each section, which shows the section's heading above it.</summary>
     public bool ShowHeader { get; init; }
 }

@@ -10,8 +10,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace TaltaTia.Desktop.ViewModels;
 
 /// <summary>
-/// One post row in a roster post wall. Read access for everyone who can see
-/// the wall; every write folds in the viewer's own capabilities: own posts are
+/// One post row in a community thread. Read access for everyone who can see
+/// the thread; every write folds in the viewer's own capabilities: own posts are
 /// editable, and moderation needs CanModerate and only ever applies to
 /// someone else's post.
 /// </summary>

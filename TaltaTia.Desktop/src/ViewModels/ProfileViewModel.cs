@@ -109,7 +109,7 @@ public sealed partial class ProfileViewModel : ViewModelBase
     [ObservableProperty] private string editName = "";
     [ObservableProperty] private string editBio = "";
 
-    /// <summary>Raised after a save, so shells can refresh the artist name.</summary>
+    /// <summary>Raised after a save, so shells can refresh the display name.</summary>
     public event EventHandler? ProfileSaved;
 
     [RelayCommand]
@@ -231,7 +231,7 @@ public sealed partial class ProfileViewModel : ViewModelBase
             // The notice names the trimmed address without saying whether the account exists, and
             // the reset step is reached either way.
             Info = $"If {Email.Trim()} has a TaltaTia account, a code is on its way. " +
-                   $"It works for {30} minutes.";
+                   "It works for 30 minutes.";
         });
     }
 
