@@ -110,7 +110,7 @@ public sealed partial class CommunityViewModel : ViewModelBase
     /// <summary>
     /// False with no thread. On page 3 of 3, 3 &lt; 3 is false, so there is no next page.
     /// </summary>
-    public bool HasNextPage => Thread is var t && t is not null && t.Page < t.Pages;
+    public bool HasNextPage => Thread is { } t && t.Page < t.Pages;
 
     partial void OnThreadChanged(ThreadDto? value)
     {

@@ -7,7 +7,6 @@
  * without the owner pushing it. External cards only forward a launch to the owner.
  */
 using System;
-using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using Avalonia.Media;
 using TaltaTia.Desktop.Services;

@@ -353,8 +353,7 @@ public sealed partial class SecurityViewModel : ViewModelBase
         await Run(async () =>
         {
             // The confirmed address comes back from the server and replaces CurrentEmail.
-            var newEmail = await services.Api.ConfirmEmailChangeAsync(EmailCode);
-            CurrentEmail = newEmail;
+            CurrentEmail = await services.Api.ConfirmEmailChangeAsync(EmailCode);
             EmailStage = "";
             EmailCode = EmailSentTo = NewEmail = "";
             Info = $"Your email is now {CurrentEmail}: use it to sign in. Your other devices were signed out; this one stays signed in.";
