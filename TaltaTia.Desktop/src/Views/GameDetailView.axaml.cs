@@ -1,6 +1,6 @@
 /*
  * Code-behind for a game's store page: the markup's lists take their panels and item templates
- * from the factories in GameDetailView.axaml.g.cs.
+ * from the factories in GameDetailView.Templates.cs.
  */
 using Avalonia.Controls;
 
