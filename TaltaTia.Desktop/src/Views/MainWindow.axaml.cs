@@ -14,11 +14,11 @@ namespace TaltaTia.Desktop.Views
         public MainWindow()
         {
             InitializeComponent();
-            ((InputElement)NavList).AddHandler(InputElement.TappedEvent, delegate(object? _, TappedEventArgs e)
+            NavList.AddHandler(InputElement.TappedEvent, delegate(object? _, TappedEventArgs e)
             {
                 // Taps outside a NavItem row, or made while the DataContext is not a
                 // MainViewModel, are ignored.
-                if (((Avalonia.Interactivity.RoutedEventArgs)e).Source is Control { DataContext: NavItem navItem } && base.DataContext is ViewModels.MainViewModel mainViewModel)
+                if (e.Source is Control { DataContext: NavItem navItem } && DataContext is MainViewModel mainViewModel)
                 {
                     mainViewModel.Go(navItem.Page);
                 }
