@@ -20,9 +20,9 @@ namespace TaltaTia.Desktop.Views
         global::Avalonia.Controls.UserControl
     {
 
-        private class TemplateBuilders
+        private partial class TemplateBuilder
         {
-            public static object Build_5(global::System.IServiceProvider serviceProvider)
+            public static Control BuildBlockedPlayerRow()
             {
                 // The star column takes the width left over for the name, and the auto column
                 // sizes to fit the button, which keeps the button at the right edge.
@@ -62,7 +62,7 @@ namespace TaltaTia.Desktop.Views
                 return grid;
             }
 
-            public static object Build_6(global::System.IServiceProvider serviceProvider)
+            public static Control BuildChatLine()
             {
                 // A plain Panel places both bubbles in the same space, and each bubble's alignment
                 // pushes it to the right or the left.

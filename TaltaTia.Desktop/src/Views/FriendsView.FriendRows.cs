@@ -1,12 +1,10 @@
 /*
  * Builds in code the two row layouts that the friends view's lists show, one for a friend and one
  * for a pending request. Each call creates a new control tree whose text, visibility and command
- * come from bindings to the row's data context, so one template serves every item. The
- * serviceProvider argument is never read. The friend row lays out avatar, details and badge across
- * a grid. The request row pairs a name with a Cancel button that calls a command on the enclosing
- * list.
+ * come from bindings to the row's data context, so one template serves every item. The friend
+ * row lays out avatar, details and badge across a grid. The request row pairs a name with a
+ * Cancel button that calls a command on the enclosing list.
  */
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -23,7 +21,7 @@ public partial class FriendsView : UserControl
     private partial class TemplateBuilder
     {
         // Row template for a single friend.
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static Control BuildFriendRow()
         {
             var grid = new Grid
             {
@@ -98,7 +96,7 @@ public partial class FriendsView : UserControl
         }
 
         // Row template for a pending friend request.
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildOutgoingRequestRow()
         {
             var grid = new Grid
             {

@@ -292,7 +292,7 @@ public partial class FriendsView : UserControl
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Friends"),
                         [!ListBox.SelectedItemProperty] = new Binding("SelectedFriend"),
                         Background = new ImmutableSolidColorBrush(Colors.Transparent),
-                        ItemTemplate = new FuncDataTemplate<FriendItemViewModel>((_, _) => (Control)TemplateBuilder.Build_3(null!)),
+                        ItemTemplate = new FuncDataTemplate<FriendItemViewModel>((_, _) => TemplateBuilder.BuildFriendRow()),
                     }, "FriendList"),
                 },
             },
@@ -311,7 +311,7 @@ public partial class FriendsView : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Outgoing"),
-                        ItemTemplate = new FuncDataTemplate<FriendRequestItemViewModel>((_, _) => (Control)TemplateBuilder.Build_4(null!)),
+                        ItemTemplate = new FuncDataTemplate<FriendRequestItemViewModel>((_, _) => TemplateBuilder.BuildOutgoingRequestRow()),
                     },
                 },
             },
@@ -330,7 +330,7 @@ public partial class FriendsView : UserControl
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Blocked"),
-                        ItemTemplate = new FuncDataTemplate<BlockedPlayerDto>((_, _) => (Control)TemplateBuilders.Build_5(null!)),
+                        ItemTemplate = new FuncDataTemplate<BlockedPlayerDto>((_, _) => TemplateBuilder.BuildBlockedPlayerRow()),
                     },
                 },
             },
@@ -416,7 +416,7 @@ public partial class FriendsView : UserControl
             Content = Named(new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Messages"),
-                ItemTemplate = new FuncDataTemplate<ChatLineViewModel>((_, _) => (Control)TemplateBuilders.Build_6(null!)),
+                ItemTemplate = new FuncDataTemplate<ChatLineViewModel>((_, _) => TemplateBuilder.BuildChatLine()),
             }, "ChatLines"),
         }, "ChatScroll");
 
