@@ -172,7 +172,7 @@ public partial class CommunityView : UserControl
             Name = "NewTitle",
             [!TextBox.TextProperty] = new Binding("NewTitle"),
             PlaceholderText = "Title",
-            MaxLength = 120,
+            MaxLength = CommunityRules.MaxTitle,
         };
 
         var newBody = new TextBox
@@ -183,7 +183,7 @@ public partial class CommunityView : UserControl
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 120,
-            MaxLength = 10000,
+            MaxLength = CommunityRules.MaxBody,
         };
 
         var postThread = new Button
@@ -402,7 +402,7 @@ public partial class CommunityView : UserControl
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 90,
-            MaxLength = 10000,
+            MaxLength = CommunityRules.MaxBody,
         };
 
         var postReply = new Button

@@ -17,6 +17,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using TaltaTia.Contracts;
 using TaltaTia.Desktop.ViewModels;
 
 namespace TaltaTia.Desktop.Views;
@@ -91,7 +92,7 @@ public partial class CommunityView : UserControl
         editBox.AcceptsReturn = true;
         editBox.TextWrapping = TextWrapping.Wrap;
         editBox.MinHeight = 80;
-        editBox.MaxLength = 10000;
+        editBox.MaxLength = CommunityRules.MaxBody;
         content.Children.Add(FormPanel(
             "IsEditing",
             editBox,
@@ -102,7 +103,7 @@ public partial class CommunityView : UserControl
         var reportBox = new TextBox();
         reportBox.Bind(TextBox.TextProperty, new Binding("ReportReason"));
         reportBox.PlaceholderText = "What's wrong with it?";
-        reportBox.MaxLength = 500;
+        reportBox.MaxLength = CommunityRules.MaxReason;
         content.Children.Add(FormPanel(
             "IsReporting",
             reportBox,
@@ -113,7 +114,7 @@ public partial class CommunityView : UserControl
         var banBox = new TextBox();
         banBox.Bind(TextBox.TextProperty, new Binding("BanReason"));
         banBox.PlaceholderText = "Why? (the reason is kept in the moderation log)";
-        banBox.MaxLength = 500;
+        banBox.MaxLength = CommunityRules.MaxReason;
         content.Children.Add(FormPanel(
             "IsBanning",
             banBox,
