@@ -2,7 +2,7 @@ using System;
 
 namespace TaltaTia.Contracts;
 
-/// <summary>Приглашение в демку игры, адресованное пользователю.</summary>
+/// <summary>An invite to play a game, addressed to the user.</summary>
 public sealed record LauncherGameInviteDto(
     Guid Id,
     Guid GameId,

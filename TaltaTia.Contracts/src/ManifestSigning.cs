@@ -14,7 +14,7 @@ namespace TaltaTia.Contracts;
 public sealed record SigningKeyDto(string KeyId, string Algorithm, string PublicKey);
 
 /// <summary>
-/// Canonical manifest signing (launcher-design.md §9) — one byte format, signed and
+/// Canonical manifest signing — one byte format, signed and
 /// verified everywhere, so signatures survive re-serialization. The distribution
 /// Backend signs with its release key at presentation time; the launcher verifies
 /// against a public-key pin it ships. A build group's current build is a control-plane

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace TaltaTia.Contracts;
 
 /// <summary>
-/// Заявка на поиск публичной комнаты по параметрам. Если подходящей нет — сервер
-/// создаст новую: MaxPlayers обязателен, остальное — как в CreateLobbyRequest.
+/// A request to find a public lobby by these settings. If none fits, the server makes a new
+/// one: MaxPlayers is required, the rest is as in LobbyRequest.
 /// </summary>
 public sealed record QuickMatchRequest(
     int MaxPlayers,
@@ -12,5 +12,5 @@ public sealed record QuickMatchRequest(
     string? JoinInfo = null,
     string? Name = null);
 
-/// <summary>Результат подбора: комната и факт создания новой (Created false — присоединились к существующей).</summary>
+/// <summary>The match result: the lobby, and whether it was made new (Created false: an existing one was joined).</summary>
 public sealed record QuickMatchDto(bool Created, LobbyDto Lobby);

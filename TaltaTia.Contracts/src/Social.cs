@@ -6,7 +6,7 @@
 namespace TaltaTia.Contracts;
 
 /// <summary>
-/// Identity & social graph (launcher-client design, section 14b). The authoritative account
+/// Identity & social graph. The authoritative account
 /// is the Backend's (it projects the user_social_* tables, signed in over the shared JWT);
 /// the launcher mirrors friends/requests/blocks/one-unread into a local cache for offline
 /// display; chat is NEVER mirrored. Every action is AUTHORIZED (a request moves only on the
