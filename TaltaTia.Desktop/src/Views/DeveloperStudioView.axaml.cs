@@ -6,6 +6,7 @@
  */
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 using TaltaTia.Desktop.ViewModels;
 
@@ -18,10 +19,10 @@ public partial class DeveloperStudioView : UserControl
         InitializeComponent(true);
         // The game and build rows are built in code; the media rows use the markup's template.
         GameList.ItemTemplate = CreateGameItemTemplate();
-        BuildList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<StudioBuildItem>((_, _) => CreateBuildItem());
+        BuildList.ItemTemplate = new FuncDataTemplate<StudioBuildItem>((_, _) => CreateBuildItem());
     }
 
-    protected override void OnDataContextChanged(System.EventArgs e)
+    protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         if (DataContext is DeveloperStudioViewModel vm)
@@ -34,10 +35,10 @@ public partial class DeveloperStudioView : UserControl
     }
 
 
-    private async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<string>> PickFilesAsync(bool videos, bool multiple)
+    private async Task<IReadOnlyList<string>> PickFilesAsync(bool videos, bool multiple)
     {
         var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
-        if (provider is null || !provider.CanOpen) return System.Array.Empty<string>();
+        if (provider is null || !provider.CanOpen) return Array.Empty<string>();
         var type = videos
             ? new FilePickerFileType("Videos (MP4, WebM)") { Patterns = new[] { "*.mp4", "*.webm" } }
             : new FilePickerFileType("Images (PNG, JPEG, WebP)") { Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.webp" } };
@@ -51,7 +52,7 @@ public partial class DeveloperStudioView : UserControl
         // cancelling gives an empty list.
         return files.Select(f => f.TryGetLocalPath()).OfType<string>().ToList();
     }
-    private async System.Threading.Tasks.Task<string?> PickFolderAsync()
+    private async Task<string?> PickFolderAsync()
     {
         var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
         if (provider is null || !provider.CanPickFolder) return null;

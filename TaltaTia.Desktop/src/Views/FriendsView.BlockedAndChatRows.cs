@@ -16,8 +16,7 @@ using Avalonia.Media;
 
 namespace TaltaTia.Desktop.Views
 {
-    public partial class FriendsView : 
-        global::Avalonia.Controls.UserControl
+    public partial class FriendsView : UserControl
     {
 
         private partial class TemplateBuilder
