@@ -36,7 +36,7 @@ public sealed class DesktopSettings
 	public bool IntegrateEpic { get; set; } = true;
 	public bool IntegrateGog { get; set; } = true;
 
-	/// <summary>"stable" or "preview". Preview builds get shipped to players before stable ones — that's what it's for — and a launcher that never asks doesn't know they exist.</summary>
+	/// <summary>"stable" or "beta". Beta builds get shipped to players before stable ones — that's what it's for — and a launcher that never asks doesn't know they exist.</summary>
 	public string UpdateChannel { get; set; } = "stable";
 
 	public bool AutoUpdateLauncher { get; set; } = true;
